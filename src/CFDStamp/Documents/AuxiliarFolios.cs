@@ -1,0 +1,155 @@
+using System.IO;
+using System;
+using System.Diagnostics;
+using DigitalStorage;
+using DigitalStorage.Documents;
+using DSLCommon;
+using DSLCommon.CFDI;
+using DSLCommon.Utilities;
+using Microsoft.Practices.EnterpriseLibrary.Logging;
+using Stamping.BusinessLayer;
+using CFDStamp.Interface;
+using DalrirenEntities.Sessions.Etc;
+using DalrirenEntities.Sessions;
+
+using StorageBaseEntities;
+
+namespace CFDStamp.Documents
+{
+    public class AuxiliarFolios : DocumentAuxiliarFolios, IFiscalDocument
+    {
+        public const string kFileNameXSLT1_1 = "AuxiliarFolios_1_1.xslt";
+        protected readonly string _pathXSLT;
+        protected readonly ControlTagDalriren _controlTag;
+        protected readonly Guid _guidCertificate;
+
+        public AuxiliarFolios(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagDalriren controlTag)
+            : base(indexName, guidDocument,controlTag.timeZone)
+        {
+            _pathXSLT = Convert.ToString(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"));
+            _controlTag = controlTag;
+            _guidCertificate = guidCertificate;
+        }
+
+        public AuxiliarFolios(string indexName, Guid guidDocument, RepAuxFol document, ControlTagDalriren controlTag)
+            : base(indexName, guidDocument, document,controlTag.timeZone)
+        {
+            _controlTag = controlTag;
+        }
+
+        public AuxiliarFolios(string indexName, Guid guidCertificate, Guid guidDocument, RepAuxFol document, ControlTagDalriren controlTag)
+            : base(indexName, guidDocument, document,controlTag.timeZone)
+        {
+            _pathXSLT = Convert.ToString(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"));
+            _controlTag = controlTag;
+            _guidCertificate = guidCertificate;
+        }
+
+        public void PreIssue()
+        {
+            try
+            {
+                ValidateXMLResponse response = base.ValidateDocument(_controlTag.timeZone);
+                if (response.HasError)
+                    throw new ExceptionDSL(response.GetErrorMessageFromArray(response.ErrorMessage), "12023"); // Invalid XML
+            }
+            catch (Exception e)
+            {
+                string msgErrorMsg = e.Message + " | ";
+                Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(e) + " || " + e.StackTrace, "ExceptionHandling", 1, 1, TraceEventType.Error, "AuxiliarFolios.PreIssue", null));
+                throw e;
+            }
+        }
+
+        public void Issue(string password)
+        {
+            try
+            {
+                ValidateXMLResponse validateXMLResponse = base.ValidateDocument(_controlTag.timeZone);
+                if (validateXMLResponse.HasError)
+                    throw new ExceptionDSL(validateXMLResponse.GetErrorMessageFromArray(validateXMLResponse.ErrorMessage), "12023"); // Invalid XML
+                            
+                string xml = validateXMLResponse.xmlValid;
+                string strCadOriginal = GetOriginalString(xml.Trim().Replace("\uFEFF", ""));
+
+
+                DigitalStorage.Documents.DocumentCertificate documentCertificate = new DigitalStorage.Documents.DocumentCertificate(_indexName, _guidCertificate, _document.RFC);
+                documentCertificate.GetDocument();
+
+                ValidateCerResponse validateChainResponse = documentCertificate.ValidateDocument(password);
+                if (validateChainResponse.HasError)
+                    throw new ExceptionDSL(validateChainResponse.GetErrorMessageFromArray(validateChainResponse.ErrorMessage), "12001");//Invalid certificate chain
+
+                try
+                {
+                    Guid guidFile = Guid.NewGuid();
+                    string strFileKeyPEM = guidFile + ".key";
+                    string strFileXML = guidFile + ".xml";
+                    string strSignature = "";
+
+                    Certificado certificado = (Certificado)documentCertificate.GetDocument();
+                    byte[] btPrivateKey = Convert.FromBase64String(certificado.LlavePrivada);
+
+                    MakeCert.WriteCertificate(strFileKeyPEM, btPrivateKey);
+
+                    FileUtils fileUtil = new FileUtils("", strFileXML);
+                    fileUtil.Write(xml);
+
+                    strSignature = BLCryptographicService.MakeSignaturePKI(strCadOriginal, strFileKeyPEM, password);
+
+                    _document.noCertificado = certificado.CertificateInf.SerialNumber;
+
+                    _document.Sello = strSignature;
+
+                    _document.Certificado = certificado.LlavePublica;
+
+                    File.Delete(strFileKeyPEM);
+                    File.Delete(strFileXML);
+
+                }
+                catch (Exception e)
+                {
+                    string msgErrorMsg = e.Message + " | ";
+                    Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(e) + " || " + e.StackTrace, "ExceptionHandling", 1, 1, TraceEventType.Error, "AuxiliarFolios.Issue", null));
+                    throw e;
+                }
+
+                ValidateXMLResponse response = base.ValidateDocument(_controlTag.timeZone);
+                if (response.HasError)
+                    throw new ExceptionDSL(response.GetErrorMessageFromArray(response.ErrorMessage), "12023"); // Invalid XML
+            }
+            catch (Exception e)
+            {
+                string msgErrorMsg = e.Message + " | ";
+                Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(e) + " || " + e.StackTrace, "ExceptionHandling", 1, 1, TraceEventType.Error, "AuxiliarFolios.Issue", null));
+                throw e;
+            }
+        }
+
+        public string GetOriginalString(string xml)
+        {
+            string strOriginalString = string.Empty;
+
+            strOriginalString = ComprobanteXML.generaCadenaOriginal(Path.Combine(_pathXSLT, kFileNameXSLT1_1), xml);
+            return strOriginalString;
+
+        }
+
+        public string GetOriginalStringComprobante()
+        {
+            string strXMLDocument = string.Empty;
+            strXMLDocument = FiscalDocumentSerializer.SerializeAuxiliarFolios(_document,_controlTag.timeZone);
+            return GetOriginalString(strXMLDocument);
+        }
+
+        public string GetOriginalStringTimbreFiscal(string xml)
+        {
+            return "";
+        }
+
+        public TimbreFiscalDigital GetTimbreFiscal()
+        {
+            return null;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace  CFDStamp
+{
+   public class TblBase
+    {
+       public TblBase()
+       { }
+
+    }
+}
