@@ -13,7 +13,7 @@ namespace CFDStamp
     using System.Security.Cryptography.Xml;
     using System.Text;
     using System.Xml;
-    using DalrirenEntities.Security;
+    using SaciEntities.Security;
     using CFDI = DSLCommon.CFDI;
 
     internal class GenerateSignatureCancelaCFDI

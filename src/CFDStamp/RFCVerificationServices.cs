@@ -2,7 +2,7 @@ namespace CFDStamp
 {
     using CFDStamp.DoctoDigital;
     using CFDStamp.Implement;
-    using DalrirenEntities.Security;
+    using SaciEntities.Security;
     using System;
     using System.Collections.Generic;
 

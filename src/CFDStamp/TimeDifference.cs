@@ -1,12 +1,12 @@
 namespace CFDStamp
 {
-    using DalrirenEntities.Sessions;
+    using SaciEntities.Sessions;
     using System;
     using System.Web;
 
-    public class TimeDifference : DalrirenReferences.TimeDifferenceBase
+    public class TimeDifference : SaciReferences.TimeDifferenceBase
     {
-        public TimeDifference(DalrirenEntities.Sessions.Type appType) : base(appType)
+        public TimeDifference(SaciEntities.Sessions.Type appType) : base(appType)
         {
         }
 

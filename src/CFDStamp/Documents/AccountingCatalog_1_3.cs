@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using diCrSysPKINet;
 using System.IO;
 
 using DSLCommon;

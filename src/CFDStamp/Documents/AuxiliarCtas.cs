@@ -9,8 +9,8 @@ using DSLCommon.Utilities;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
 using Stamping.BusinessLayer;
 using CFDStamp.Interface;
-using DalrirenEntities.Sessions.Etc;
-using DalrirenEntities.Sessions;
+using SaciEntities.Sessions.Etc;
+using SaciEntities.Sessions;
 
 using StorageBaseEntities;
 
@@ -20,10 +20,10 @@ namespace CFDStamp.Documents
     {
         public const string kFileNameXSLT1_1 = "AuxiliarCtas_1_1.xslt";
         protected readonly string _pathXSLT;
-        protected readonly ControlTagDalriren _controlTag;
+        protected readonly ControlTagSaci _controlTag;
         protected readonly Guid _guidCertificate;
 
-        public AuxiliarCtas(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagDalriren controlTag)
+        public AuxiliarCtas(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagSaci controlTag)
             : base(indexName, guidDocument,controlTag.timeZone)
         {
             _pathXSLT = Convert.ToString(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"));
@@ -31,13 +31,13 @@ namespace CFDStamp.Documents
             _guidCertificate = guidCertificate;
         }
 
-        public AuxiliarCtas(string indexName, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtas document, ControlTagDalriren controlTag)
+        public AuxiliarCtas(string indexName, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtas document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document,controlTag.timeZone)
         {
             _controlTag = controlTag;
         }
 
-        public AuxiliarCtas(string indexName, Guid guidCertificate, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtas document, ControlTagDalriren controlTag)
+        public AuxiliarCtas(string indexName, Guid guidCertificate, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtas document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document,controlTag.timeZone)
         {
             _pathXSLT = Convert.ToString(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"));

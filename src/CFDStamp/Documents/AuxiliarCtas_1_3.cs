@@ -8,8 +8,8 @@ using DSLCommon.Utilities;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
 using Stamping.BusinessLayer;
 using CFDStamp.Interface;
-using DalrirenEntities.Sessions.Etc;
-using DalrirenEntities.Sessions;
+using SaciEntities.Sessions.Etc;
+using SaciEntities.Sessions;
 
 using StorageBaseEntities;
 using DigitalStorage.Documents;
@@ -20,13 +20,13 @@ namespace CFDStamp.Documents
     {
         public const string kFileNameXSLT1_1 = "AuxiliarCtas_1_2.xslt";
         protected readonly string _pathXSLT;
-        protected readonly ControlTagDalriren _controlTag;
+        protected readonly ControlTagSaci _controlTag;
         protected readonly Guid _guidCertificate;
 
         private const string STR_COMPANY = "company";
         private const string STR_SESSION = "session";
 
-        public AuxiliarCtas_1_3(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagDalriren controlTag)
+        public AuxiliarCtas_1_3(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagSaci controlTag)
             : base(indexName, guidDocument,controlTag.timeZone)
         {
             _pathXSLT = Convert.ToString(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"));
@@ -34,13 +34,13 @@ namespace CFDStamp.Documents
             _guidCertificate = guidCertificate;
         }
 
-        public AuxiliarCtas_1_3(string indexName, Guid guidDocument, AuxiliarCtasDALRIREN_1_3 document, ControlTagDalriren controlTag)
+        public AuxiliarCtas_1_3(string indexName, Guid guidDocument, AuxiliarCtasDALRIREN_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document,controlTag.timeZone)
         {
             _controlTag = controlTag;
         }
 
-        public AuxiliarCtas_1_3(string indexName, Guid guidCertificate, Guid guidDocument, AuxiliarCtasDALRIREN_1_3 document, ControlTagDalriren controlTag)
+        public AuxiliarCtas_1_3(string indexName, Guid guidCertificate, Guid guidDocument, AuxiliarCtasDALRIREN_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
             _pathXSLT = Convert.ToString(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"));

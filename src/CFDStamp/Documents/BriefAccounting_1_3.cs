@@ -1,13 +1,13 @@
 using System;
 using DigitalStorage.Documents;
 using System.IO;
-using SOLRALIXCommon;
-using SOLRALIXCommon.CFDI;
-using SOLRALIXCommon.Utilities;
+using DSLCommon;
+using DSLCommon.CFDI;
+using DSLCommon.Utilities;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
 using DigitalStorage;
 using CFDStamp.Interface;
-using DalrirenEntities.Sessions.Etc;
+using SaciEntities.Sessions.Etc;
 using Stamping.BusinessLayer;
 using StorageBaseEntities;
 
@@ -17,12 +17,12 @@ namespace CFDStamp.Documents
     {
         protected readonly string _pathXSLT;
         public const string kFileNameXSLT1_1 = "BalanzaComprobacion_1_2.xslt";
-        protected readonly ControlTagDalriren _controlTag;
+        protected readonly ControlTagSaci _controlTag;
         protected readonly Guid _guidCertificate;
         private const string STR_COMPANY = "company";
         private const string STR_SESSION = "session";
 
-        public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagDalriren controlTag) :
+        public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, ControlTagSaci controlTag) :
             base(indexName, guidDocument, controlTag.timeZone)
         {
             _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
@@ -30,13 +30,13 @@ namespace CFDStamp.Documents
             _guidCertificate = guidCertificate;
         }
 
-        public BriefAccounting_1_3(string indexName, Guid guidDocument, BalanzaDALRIREN_1_3 document, ControlTagDalriren controlTag) :
+        public BriefAccounting_1_3(string indexName, Guid guidDocument, BalanzaDALRIREN_1_3 document, ControlTagSaci controlTag) :
           base(indexName, guidDocument, document, controlTag.timeZone)
         {
             _controlTag = controlTag;
         }
 
-        public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, BalanzaDALRIREN_1_3 document, ControlTagDalriren controlTag) :
+        public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, BalanzaDALRIREN_1_3 document, ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
         {
             _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
@@ -50,13 +50,13 @@ namespace CFDStamp.Documents
             {
                 var response = ValidateDocument(_controlTag.timeZone);
                 if (response.HasError)
-                    throw new ExceptionSOLRALIX(response.GetErrorMessageFromArray(response.ErrorMessage), "12023");
+                    throw new ExceptionDSL(response.GetErrorMessageFromArray(response.ErrorMessage), "12023");
 
             }
             catch (Exception ex)
             {
                 string errorMessage = ex.Message + " | ";
-                Logger.Write(new LogEntry(SOLRALIXErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "BriefAccounting.PreIssue", null));
+                Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "BriefAccounting.PreIssue", null));
 
                 throw ex;
             }
@@ -68,7 +68,7 @@ namespace CFDStamp.Documents
             {
                 var response = ValidateDocument(_controlTag.timeZone);
                 if (response.HasError)
-                    throw new ExceptionSOLRALIX(response.GetErrorMessageFromArray(response.ErrorMessage), "12023");
+                    throw new ExceptionDSL(response.GetErrorMessageFromArray(response.ErrorMessage), "12023");
 
                 string xmlValid = response.xmlValid;
                 string originalString = GetOriginalString(xmlValid.Trim().Replace("\uFEFF", ""));
@@ -91,7 +91,7 @@ namespace CFDStamp.Documents
                 }
 
                 if (responseCer.HasError)
-                    throw new ExceptionSOLRALIX(responseCer.GetErrorMessageFromArray(responseCer.ErrorMessage), "12001");
+                    throw new ExceptionDSL(responseCer.GetErrorMessageFromArray(responseCer.ErrorMessage), "12001");
 
                 ValidateXMLResponse response2;
                 try
@@ -119,19 +119,19 @@ namespace CFDStamp.Documents
                 catch (Exception ex)
                 {
                     string errorMessage = ex.Message + " | ";
-                    Logger.Write(new LogEntry(SOLRALIXErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "BriefAccounting.Issue", null));
+                    Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "BriefAccounting.Issue", null));
                     throw ex;
                 }
 
                 response2 = ValidateDocument(_controlTag.timeZone);
                 if (response2.HasError)
-                    throw new ExceptionSOLRALIX(response2.GetErrorMessageFromArray(response2.ErrorMessage), "12023");
+                    throw new ExceptionDSL(response2.GetErrorMessageFromArray(response2.ErrorMessage), "12023");
 
             }
             catch (Exception ex)
             {
                 string errorMessage = ex.Message + " | ";
-                Logger.Write(new LogEntry(SOLRALIXErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "BriefAccounting.Issue", null));
+                Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "BriefAccounting.Issue", null));
 
                 throw ex;
             }

@@ -13,7 +13,6 @@ using DigitalStorage.Documents;
 using DSLCommon;
 using CFDStamp.Utilities;
 using DSLCommon.CFDI;
-using CFDStamp.Validations;
 using DSLCommon.Utilities;
 
 namespace CFDStamp.Documents

@@ -5,8 +5,6 @@ using DigitalStorage.Documents;
 using DSLCommon;
 using DSLCommon.CFDI;
 using CFDStamp.Utilities;
-using CFDStamp.Stamping2;
-using CFDStamp.Validations;
 using DigitalStorage;
 using StorageBaseEntities;
 

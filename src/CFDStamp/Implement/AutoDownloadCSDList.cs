@@ -1,5 +1,4 @@
 using DSLCommon;
-using PSRDD.Client.Public.Code;
 using SaciReferences.ConfigurationServices;
 using System;
 using System.IO;

@@ -1,6 +1,5 @@
 namespace CFDStamp.Implement {
 	using Microsoft.Practices.EnterpriseLibrary.Logging;
-	using Microsoft.Practices.EnterpriseLibrary.Logging.Configuration;
 	using SaciConfig;
 	using System;
 	using System.Data.SqlClient;

@@ -2,14 +2,11 @@ namespace CFDStamp.Implement
 {
     using System;
     using CFDStamp.DoctoDigital;
-    using diCrSysPKINet;
     using DigitalStorage;
     using DigitalStorage.Documents;
     using DSLCommon;
     using DSLCommon.Reindexer;
     using DSLCommon.semaphore;
-    using Domain;
-    using SaciReferences.ReferencesV40;
 
     internal class DoctoDigitalUtils
     {

@@ -9,15 +9,12 @@ using System.Reflection;
 
 using CFDStamp.Implement.Validation;
 using CFDStamp.Documents;
-using CFDStamp.Models;
-using CFDStamp.Entities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 
 using Path = System.IO.Path;
 using System.Runtime.Serialization.Json;
-using DigitalStorage.DataWarehouse;
 using StorageBaseEntities;
 
 namespace CFDStamp.Implement {

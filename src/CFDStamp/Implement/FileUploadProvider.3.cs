@@ -3,26 +3,15 @@ using System.Collections.Generic;
 using DigitalStorage;
 using System.Reflection;
 using DSLCommon;
-using DSLCommon.Generics;
 using DigitalStorage.Documents;
 using SaciEntities.Sessions.Etc;
 using System.Xml.Serialization;
-using DigitalStorage.Interfaces;
-using DigitalStorage.Interfaces.FileService;
-using DigitalStorage.Interfaces.LuceneService;
 using Microsoft.Practices.EnterpriseLibrary.Caching;
 using System.Data;
-using diFirmaSatNet;
 using CFDStamp.Utilities;
-using CFDStamp.ArchivesGenerator;
-using Domain;
 using CFDStamp.Implement.Validation;
-using CFDStamp.Implement.Validation.Modules;
-using SaciBus;
-using DigitalStorage.Messages;
 using System.Security.Cryptography.X509Certificates;
 using System.Linq;
-using Domain.Pago10;
 
 namespace CFDStamp.Implement
 {

@@ -8,18 +8,8 @@ using DigitalStorage;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
 using ptsLogging = Microsoft.Practices.EnterpriseLibrary.Logging;
 using System.Security.Cryptography;
-using CFDStamp.Transforms;
-using DSLCommon.CFDv3;
-using DSLCommon.CFDv4;
 using System.Xml.Schema;
 using System.ServiceModel;
-using DSLCommon.CFDv33;
-using PSRDD.Client;
-using CFDStamp.Model;
-using CFDStamp.Implement.Updater.Interface;
-using PSRDD.Client.Download;
-using CFDStamp.Implement.Updater;
-using PSRDD.Client.Download.Model;
 using SaciReferences.DigitalStorageServices;
 
 namespace CFDStamp.Implement

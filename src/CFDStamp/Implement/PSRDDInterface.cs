@@ -19,7 +19,6 @@ namespace CFDStamp.Implement
     using PSRDD.Client.Public.FileSharingService;
     using PSRDD.Utils;
     using SaciReferences.ConfigurationServices;
-    using SaciReferences.ReferencesV40;
 
     public class StatusResult
     {

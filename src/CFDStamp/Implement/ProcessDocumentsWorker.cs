@@ -15,7 +15,6 @@ using SaciEntities;
 using Sessions = SaciEntities.Sessions;
 using SessionType = SaciEntities.Sessions.Type;
 using exLog = System.Diagnostics.Debug;
-using SaciReferences.BitacoraServices;
 
 namespace CFDStamp.Implement
 {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 
-using SaciReferences.BitacoraServices;
 
 namespace CFDStamp.Implement
 {

@@ -7,7 +7,6 @@ using System.Net;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using DSLCommon;
-using Domain.Helpers;
 using DSLCommon.Utilities;
 using System.Threading;
 using System.Text.RegularExpressions;

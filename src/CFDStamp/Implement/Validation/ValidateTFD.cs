@@ -14,7 +14,6 @@ using CFDStamp.Implement.Certificate;
 using CFDStamp.Implement.Streaming;
 using SaciReferences.ConfigurationServices;
 using SaciReferences.DigitalStorageServices;
-using SaciReferences.TokenServices;
 
 namespace CFDStamp.Implement.Validation
 {

@@ -1,0 +1,43 @@
+using System;
+using System.Data;
+using Stamping.Common.Entities;
+using Xunit;
+
+namespace CFDStamp.Tests
+{
+    public class EntitiesTests
+    {
+        [Fact]
+        public void TaxPayersLoadFromDataReaderWithNullsAndOptionalColumns()
+        {
+            var table = new DataTable();
+            foreach (string c in new[] { "RFC", "SocialReason", "Web", "Street", "ExternalNumber", "InternalNumber", "Neighborhood", "City", "ZipCode",
+                "Email", "Phone", "Fax", "Password", "Certificate", "PrivateKey", "SenderSealNumber", "HashCertificate", "HashKey", "StateName" })
+                table.Columns.Add(c, typeof(string));
+            table.Columns.Add("TownID", typeof(int));
+            foreach (string c in new[] { "Logo", "Seal", "PFX" })
+                table.Columns.Add(c, typeof(byte[]));
+            DataRow row = table.NewRow();
+            row["RFC"] = "AAA010101AAA";
+            row["TownID"] = 7;
+            row["PFX"] = new byte[] { 1, 2, 3 };
+            row["StateName"] = "Jalisco";
+            table.Rows.Add(row);
+
+            var taxPayer = new TaxPayers();
+            using (DataTableReader reader = table.CreateDataReader())
+            {
+                Assert.True(reader.Read());
+                taxPayer.FillData(reader);
+            }
+
+            Assert.Equal("AAA010101AAA", taxPayer.RFC);
+            Assert.Equal(7, taxPayer.TownID);
+            Assert.Equal(new byte[] { 1, 2, 3 }, taxPayer.PFX);
+            Assert.Equal(string.Empty, taxPayer.SocialReason);
+            Assert.Null(taxPayer.Logo);
+            Assert.Equal("Jalisco", taxPayer.StateName);
+            Assert.Null(taxPayer.TownName);
+        }
+    }
+}
