@@ -70,9 +70,9 @@ namespace CFDStamp.Implement.Certificate
 
 				//Se valida el certificado en el StorageStamp.
 				DigitalStorageClient objStorageDS = new DigitalStorageClient();
-				byteCer = objStorageDS.ValidatePublicCertificate(Convert.ToBase64String(byteCer)).CertificadoPublico;
+				var cerPub = objStorageDS.ValidatePublicCertificate(Convert.ToBase64String(byteCer)).CertificadoPublico;
 
-				certificado = PublicCertificateSAT.ParserPublicCertificate(byteCer);
+				certificado = PublicCertificateSAT.ParserPublicCertificate(cerPub);
 			}
 			else
 			{

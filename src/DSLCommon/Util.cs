@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml;
+using System.Xml.Xsl;
+
+namespace DSLCommon
+{
+    public static class Util
+    {
+        private static readonly ConcurrentDictionary<string, XslCompiledTransform> _transforms = new ConcurrentDictionary<string, XslCompiledTransform>();
+
+        /// <summary>
+        /// Aplica la transformación XSLT de la cadena original al XML.
+        /// </summary>
+        public static string generaCadenaOriginal(string xsltPath, string xml)
+        {
+            XslCompiledTransform xslt = _transforms.GetOrAdd(Path.GetFullPath(xsltPath), path =>
+            {
+                XslCompiledTransform t = new XslCompiledTransform();
+                t.Load(path);
+                return t;
+            });
+            using (XmlReader reader = XmlReader.Create(new StringReader(xml.Replace("\uFEFF", ""))))
+            using (StringWriter writer = new StringWriter())
+            {
+                xslt.Transform(reader, null, writer);
+                return writer.ToString();
+            }
+        }
+
+        /// <summary>
+        /// Quita los caracteres que no son válidos en XML 1.0.
+        /// </summary>
+        public static string removeInvalidCharacters(string xml)
+        {
+            return xml == null ? null : Regex.Replace(xml, @"[^\x09\x0A\x0D\x20-\uD7FF\uE000-\uFFFD]", "").Replace("\uFEFF", "");
+        }
+
+        /// <summary>
+        /// Hash SHA-1 (hexadecimal) del texto.
+        /// </summary>
+        public static string GetHashCodeFromString(string s)
+        {
+            using (SHA1 sha = SHA1.Create())
+                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "");
+        }
+
+        /// <summary>
+        /// Número de certificado SAT: el número de serie del certificado, cuyos bytes son dígitos ASCII.
+        /// </summary>
+        public static string getCertNumber(X509Certificate2 cert)
+        {
+            string hex = cert.SerialNumber;
+            StringBuilder sb = new StringBuilder();
+            for (int i = 0; i + 1 < hex.Length; i += 2)
+                sb.Append((char)Convert.ToByte(hex.Substring(i, 2), 16));
+            return sb.ToString();
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace LocalDomain
+{
+    /// <summary>
+    /// Sello y certificado de un comprobante.
+    /// </summary>
+    public class Comprobante
+    {
+        public string sello { get; set; }
+        public string certificado { get; set; }
+    }
+}
