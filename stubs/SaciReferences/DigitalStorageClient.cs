@@ -8,6 +8,7 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml.Serialization;
 using SaciReferences.ConfigurationServices;
 
 namespace SaciReferences.DigitalStorageServices
@@ -17,6 +18,22 @@ namespace SaciReferences.DigitalStorageServices
     public enum CertificateSATType { Desconocido, CSD, FIEL }
 
     public enum SearcherParamType { Payload, MetadataIgual }
+
+    public enum TagType { Text, Object }
+
+    public class IndexTag
+    {
+        public TagType type { get; set; }
+        public string text { get; set; }
+        public string guid { get; set; }
+        public string index { get; set; }
+    }
+
+    public class IndexMetadata
+    {
+        public string alias { get; set; }
+        public string guid { get; set; }
+    }
 
     public class CertificateInfo
     {
@@ -137,6 +154,52 @@ namespace SaciReferences.DigitalStorageServices
         #endregion
 
         #region List indexes
+        /// <summary>
+        /// Indexes a list file: its lines become the index's document.
+        /// </summary>
+        public void IndexDocument(string indexName, string filePath)
+        {
+            File.Copy(filePath, Path.Combine(IndexFolder(indexName), "document.txt"), true);
+        }
+
+        public IndexTag[] GetTagsIndex(string indexName)
+        {
+            return Load<IndexTag[]>(Path.Combine(IndexFolder(indexName), "tags.xml")) ?? new IndexTag[0];
+        }
+
+        /// <summary>
+        /// Adds the tag to its index, or replaces the tag with the same guid.
+        /// </summary>
+        public void SetTagIndex(IndexTag tag)
+        {
+            string file = Path.Combine(IndexFolder(tag.index), "tags.xml");
+            Save(file, GetTagsIndex(tag.index).Where(t => t.guid != tag.guid).Concat(new[] { tag }).ToArray());
+        }
+
+        public void SetMetadataIndex(IndexMetadata metadata)
+        {
+            Save(Path.Combine(IndexFolder(metadata.guid), "metadata.xml"), metadata);
+        }
+
+        public IndexMetadata GetMetadataIndex(string indexName)
+        {
+            return Load<IndexMetadata>(Path.Combine(IndexFolder(indexName), "metadata.xml"));
+        }
+
+        private static T Load<T>(string file) where T : class
+        {
+            if (!File.Exists(file))
+                return null;
+            using (Stream stream = File.OpenRead(file))
+                return (T)new XmlSerializer(typeof(T)).Deserialize(stream);
+        }
+
+        private static void Save<T>(string file, T value)
+        {
+            using (Stream stream = File.Create(file))
+                new XmlSerializer(typeof(T)).Serialize(stream, value);
+        }
+
         /// <summary>
         /// Lines of the index's document: MetadataIgual, a line with a field equal to the expression; Payload, a line
         /// that starts with the expression, where * stands for any text, up to the end of a field.

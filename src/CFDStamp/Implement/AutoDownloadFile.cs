@@ -8,7 +8,7 @@ namespace CFDStamp.Implement {
 	using System.Net;
 	using System.Threading;
 
-	public class AutoDownloadFile {
+	public partial class AutoDownloadFile {
 		private IAutoDownloadFile autoDownloadFile;
 		private Thread AutoDownloadThread;
 		private EvaluateDownloadBy EvaluationType;
