@@ -61,7 +61,7 @@ namespace CFDStamp.Documents
                 throw exDSL;
             }
                         
-            SealDataResult res = new SealDocument(password, vcr.PFX).SealData(cadenaOriginal);
+            DSLCommon.SealDataResult res = new SealDocument(password, vcr.PFX).SealData(cadenaOriginal);
 
             this._document.noCertificado = res.CertificateNumber;
             this._document.sello = res.DigitalSeal;

@@ -36,7 +36,7 @@ namespace CFDStamp.Utilities
         {
             try
             {
-                diccURL = AppDomain.CurrentDomain.BaseDirectory + "\\"+ diccURL;
+                diccURL = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, diccURL);
 
                 diccionario.Load(diccURL);
             }
