@@ -5,9 +5,7 @@ namespace DSLCommon
     /// </summary>
     public enum MetadataType
     {
-        Other = 0,
-        XML_Other = Other,
-        CFD = 1,
+        CFD = 0,
         Invoice = CFD,
         CFDI = 2,
         CFDI22 = CFDI,
@@ -37,5 +35,7 @@ namespace DSLCommon
         DPIVA = 17,
         ComplementoNomina = 18,
         ComplementoPago = 19,
+        Other = 20,
+        XML_Other = Other,
     }
 }

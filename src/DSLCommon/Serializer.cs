@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Xml;
@@ -27,7 +28,9 @@ namespace DSLCommon
                 using (XmlWriter writer = XmlWriter.Create(sw, _writerSettings))
                 {
                     XmlSerializer serializer = CreateSerializer(type);
-                    if (serializer != null)
+                    if (serializer != null && type.GetProperties().Any(p => p.IsDefined(typeof(XmlNamespaceDeclarationsAttribute), false)))
+                        serializer.Serialize(writer, value);
+                    else if (serializer != null)
                         serializer.Serialize(writer, value, new XmlSerializerNamespaces(new[] { XmlQualifiedName.Empty }));
                     else
                         new DataContractSerializer(type).WriteObject(writer, value);

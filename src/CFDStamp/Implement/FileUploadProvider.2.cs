@@ -39,7 +39,7 @@ namespace CFDStamp.Implement {
                 try {
                     string strDoc = ValidationShema.getXMLStringByBytes(item.Document);
                     XmlDocument doc = new XmlDocument();
-                    doc.LoadXml(strDoc);
+                    if (item.Result.documentType != DSLCommon.MetadataType.Certificate) doc.LoadXml(strDoc);
                     switch (item.Result.documentType) {
                         case DSLCommon.MetadataType.Invoice: // CFD
                             item.DocumentType = item.Result.documentType;
@@ -61,7 +61,7 @@ namespace CFDStamp.Implement {
                                 item.Result.IsValid = false;
                                 item.Result.DuplicatedField = "Hash";
                                 item.Result.DuplicatedGuid = duplicatedDocument.ToString();
-                                SetChargingProcessInformation(this, true, objDocument, (int)isIssued, item);
+                                SetChargingProcessInformation(true, objDocument, (int)isIssued, item);
                             }
                             if(item.Result.IsDuplicated == false) {
                                 Guid documentKey = Guid.NewGuid();
@@ -92,7 +92,7 @@ namespace CFDStamp.Implement {
                                     objDocument.SetMetadataApp(new DSLCommon.MetadataAppParam() { AppType = DSLCommon.MetadataAppType.DocumentStatus, ValueProperty = metadataStatus.ToString() });
                                 }
 
-                                SetChargingProcessInformation(this, false, objDocument, (int)isIssued, item);
+                                SetChargingProcessInformation(false, objDocument, (int)isIssued, item);
 
                                 if (item.Result.ValidationItemResult.Where(p => p.validationResult == TypeValidationResult.Error || p.validationResult == TypeValidationResult.Warning).Count() > 0)
                                     objDocument.SetMetadataApp(new DSLCommon.MetadataAppParam() { AppType = DSLCommon.MetadataAppType.ValidationResult, ValueProperty = TypeValidationResult.Error.ToString() });
@@ -129,7 +129,7 @@ namespace CFDStamp.Implement {
                                 item.Result.DuplicatedGuid = duplicatedReceipt.ToString();
                                 item.Result.DuplicatedField = "Hash";
                                 item.Result.IsValid = false;
-                                SetChargingProcessInformation(this, true, objDocumentReceipts, (int)isIssued, item);
+                                SetChargingProcessInformation(true, objDocumentReceipts, (int)isIssued, item);
                             }
                             else {
                                 /** Validacion para la deteccion de timbres fiscales duplicados **/
@@ -160,7 +160,7 @@ namespace CFDStamp.Implement {
                                     item.Result.DuplicatedValue = _UUID;
                                     item.Result.DuplicatedGuid = duplicatedReceipt.ToString();
                                     item.Result.IsValid = false;
-                                    SetChargingProcessInformation(this, true, objDocumentReceipts, (int)isIssued, item);
+                                    SetChargingProcessInformation(true, objDocumentReceipts, (int)isIssued, item);
                                 }
                             }
 
@@ -192,7 +192,7 @@ namespace CFDStamp.Implement {
                                 else {
                                     objDocumentReceipts.SetMetadataApp(new DSLCommon.MetadataAppParam() { AppType = DSLCommon.MetadataAppType.DocumentStatus, ValueProperty = metadataStatus.ToString() });
                                 }
-                                SetChargingProcessInformation(this, false, objDocumentReceipts, (int)isIssued, item);
+                                SetChargingProcessInformation(false, objDocumentReceipts, (int)isIssued, item);
 
                                 if (item.Result.ValidationItemResult.Where(p => p.validationResult == TypeValidationResult.Error || p.validationResult == TypeValidationResult.Warning).Count() > 0)
                                     objDocumentReceipts.SetMetadataApp(new DSLCommon.MetadataAppParam() { AppType = DSLCommon.MetadataAppType.ValidationResult, ValueProperty = TypeValidationResult.Error.ToString() });
@@ -241,7 +241,7 @@ namespace CFDStamp.Implement {
                                 item.Result.DuplicatedGuid = duplicatedRetention.ToString();
                                 item.Result.DuplicatedField = "Hash";
                                 item.Result.IsValid = false;
-                                SetChargingProcessInformation(this, true, objDocumentRetentions, (int)isIssued, item);
+                                SetChargingProcessInformation(true, objDocumentRetentions, (int)isIssued, item);
                             }
                             else {
                                 /** Validacion para la deteccion de timbres fiscales duplicados **/
@@ -274,7 +274,7 @@ namespace CFDStamp.Implement {
                                     item.Result.DuplicatedValue = _UUID;
                                     item.Result.DuplicatedGuid = duplicatedRetention.ToString();
                                     item.Result.IsValid = false;
-                                    SetChargingProcessInformation(this, true, objDocumentRetentions, (int)isIssued, item);
+                                    SetChargingProcessInformation(true, objDocumentRetentions, (int)isIssued, item);
                                 }
                             }
 
@@ -306,7 +306,7 @@ namespace CFDStamp.Implement {
                                 else {
                                     objDocumentRetentions.SetMetadataApp(new DSLCommon.MetadataAppParam() { AppType = DSLCommon.MetadataAppType.DocumentStatus, ValueProperty = metadataStatus.ToString() });
                                 }
-                                SetChargingProcessInformation(this, false, objDocumentRetentions, (int)isIssued, item);
+                                SetChargingProcessInformation(false, objDocumentRetentions, (int)isIssued, item);
 
                                 if (item.Result.ValidationItemResult.Where(p => p.validationResult == TypeValidationResult.Error || p.validationResult == TypeValidationResult.Warning).Count() > 0)
                                     objDocumentRetentions.SetMetadataApp(new DSLCommon.MetadataAppParam() { AppType = DSLCommon.MetadataAppType.ValidationResult, ValueProperty = TypeValidationResult.Error.ToString() });
@@ -376,7 +376,7 @@ namespace CFDStamp.Implement {
                             objDocument.GuidDocument = duplicatedDocument;
                             item.Result.IsDuplicated = true;
                             item.Result.IsValid = false;
-                            SetChargingProcessInformation(this, true, objDocument, (int)isIssued, item);
+                            SetChargingProcessInformation(true, objDocument, (int)isIssued, item);
                         }
 
                         if (item.Result.IsValid) {
@@ -408,7 +408,7 @@ namespace CFDStamp.Implement {
                             }
 
                             objDocument.SetMetadataApp(new DSLCommon.MetadataAppParam() { AppType = DSLCommon.MetadataAppType.DocumentFilenameOrigin, ValueProperty = Path.GetFileName(item.FileName) });
-                            SetChargingProcessInformation(this, false, objDocument, (int)isIssued, item);
+                            SetChargingProcessInformation(false, objDocument, (int)isIssued, item);
 
                             objDocument.SetMetadata(_tempFolder);
                         }
