@@ -15,5 +15,72 @@ namespace DSLCommon
         {
             return Serializer.SerializeObject(comprobante);
         }
+
+        public static string SerializeRetenciones(CFDI.Retenciones retenciones, string timeZone)
+        {
+            return Serializer.SerializeObject(retenciones);
+        }
+
+        public static string SerializeDoctoDigital_1_0(CFDI.DoctoDigital_1_0 document, string timeZone)
+        {
+            return Serializer.SerializeObject(document);
+        }
+
+        /// <summary>
+        /// XML del Timbre Fiscal Digital, del SAT o de la respuesta del PAC.
+        /// </summary>
+        public static string SerializeTimbreFiscalDigital<T>(T timbre, string timeZone)
+        {
+            return Serializer.SerializeObjectAddingNamespace(timbre, "http://www.sat.gob.mx/TimbreFiscalDigital", "tfd");
+        }
+        public static string SerializeAccounting(CFDI.Polizas_1_1 document, string timeZone)
+        {
+            return Serializer.SerializeObject(document);
+        }
+
+        public static string SerializeAccountingCatalog(CFDI.Catalogo_1_1 document, string timeZone)
+        {
+            return Serializer.SerializeObject(document);
+        }
+
+        public static string SerializeBriefAccounting(CFDI.Balanza_1_1 document, string timeZone)
+        {
+            return Serializer.SerializeObject(document);
+        }
+
+        public static string SerializeAuxiliarCtas(CFDI.AuxiliarCtas document, string timeZone)
+        {
+            return Serializer.SerializeObject(document);
+        }
+
+        public static string SerializeAuxiliarFolios(CFDI.RepAuxFol document, string timeZone)
+        {
+            return Serializer.SerializeObject(document);
+        }
+
+        public static string SerializeAccounting_1_3(CFDI.PolizasSACI_1_3 document, string timeZone)
+        {
+            return Serializer.SerializeObject(document);
+        }
+
+        public static string SerializeAccountingCatalog_1_3(CFDI.CatalogoSACI_1_3 document, string timeZone)
+        {
+            return Serializer.SerializeObject(document);
+        }
+
+        public static string SerializeBriefAccounting_1_3(CFDI.BalanzaDALRIREN_1_3 document, string timeZone)
+        {
+            return Serializer.SerializeObject(document);
+        }
+
+        public static string SerializeAuxiliarCtas_1_3(CFDI.AuxiliarCtasDALRIREN_1_3 document, string timeZone)
+        {
+            return Serializer.SerializeObject(document);
+        }
+
+        public static string SerializeAuxiliarFolios_1_3(CFDI.RepAuxFolDALRIREN_1_3 document, string timeZone)
+        {
+            return Serializer.SerializeObject(document);
+        }
     }
 }

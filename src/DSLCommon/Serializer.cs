@@ -31,7 +31,7 @@ namespace DSLCommon
                     if (serializer != null && type.GetProperties().Any(p => p.IsDefined(typeof(XmlNamespaceDeclarationsAttribute), false)))
                         serializer.Serialize(writer, value);
                     else if (serializer != null)
-                        serializer.Serialize(writer, value, new XmlSerializerNamespaces(new[] { XmlQualifiedName.Empty }));
+                        serializer.Serialize(writer, value, new XmlSerializerNamespaces(new[] { new XmlQualifiedName("", RootNamespace(type)) }));
                     else
                         new DataContractSerializer(type).WriteObject(writer, value);
                 }
@@ -85,6 +85,12 @@ namespace DSLCommon
                 gz.CopyTo(ms);
                 return ms.ToArray();
             }
+        }
+
+        private static string RootNamespace(Type type)
+        {
+            XmlRootAttribute root = (XmlRootAttribute)Attribute.GetCustomAttribute(type, typeof(XmlRootAttribute));
+            return root == null ? "" : root.Namespace ?? "";
         }
 
         private static XmlSerializer CreateSerializer(Type type)

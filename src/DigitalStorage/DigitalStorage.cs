@@ -142,6 +142,14 @@ namespace DigitalStorage
         }
 
         /// <summary>
+        /// Certificado con su llave guardado en el índice.
+        /// </summary>
+        public Certificado getCertificateCompleteWOSession(string indexName, string certificateGuid, string rfc)
+        {
+            return (Certificado)new Documents.DocumentCertificate(indexName, new Guid(certificateGuid), rfc).GetDocument();
+        }
+
+        /// <summary>
         /// Agrega una referencia a un documento; si aún no está en el índice, la referencia espera a que se integre.
         /// </summary>
         public void SetReferenceWOSession(string indexName, string documentGuid, MetadataDocumentRef reference, int option)

@@ -26,14 +26,14 @@ namespace CFDStamp.Documents
         }
 
         public Accounting(string indexName, Guid guidDocument,
-            CFDI.Polizas_1_1 document, ControlTagSaci controlTag)
+            DSLCommon.CFDI.Polizas_1_1 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
             this._controlTag = controlTag;
         }
 
         public Accounting(string indexName, Guid guidCertificate, Guid guidDocument,
-            CFDI.Polizas_1_1 document, ControlTagSaci controlTag)
+            DSLCommon.CFDI.Polizas_1_1 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
             this._pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");

@@ -27,14 +27,14 @@ namespace CFDStamp.Documents
         }
 
         public AccountingCatalog(string indexName, Guid guidDocument,
-            CFDI.Catalogo_1_1 document, ControlTagSaci controlTag)
+            DSLCommon.CFDI.Catalogo_1_1 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
             this._controlTag = controlTag;
         }
 
         public AccountingCatalog(string indexName, Guid guidCertificate, Guid guidDocument,
-            CFDI.Catalogo_1_1 document, ControlTagSaci controlTag)
+            DSLCommon.CFDI.Catalogo_1_1 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
             this._pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");

@@ -69,7 +69,7 @@ namespace CFDStamp.Documents
                 Certificado cer = new Certificado();
                 if (StorageTypeList.getActualStorageName(this._indexName, STR_COMPANY,false).Equals("Lucene"))
                 {
-                    DocumentCertificate doc = new DigitalStorage.Documents.DocumentCertificate(this._indexName, this._guidCertificate, rfcRepLegal);
+                    DigitalStorage.Documents.DocumentCertificate doc = new DigitalStorage.Documents.DocumentCertificate(this._indexName, this._guidCertificate, rfcRepLegal);
                     cer = (Certificado)doc.GetDocument();
                     vcr = doc.ValidateDocument(password);
                 }
@@ -97,7 +97,7 @@ namespace CFDStamp.Documents
                     byte[] llavePrivada = System.Convert.FromBase64String(cer.LlavePrivada);
 
                     MakeCert.WriteCertificate(fileKey, llavePrivada);
-                    (new FileUtils("", fileXml)).Write(xmlValid);
+                    (new DSLCommon.Utilities.FileUtils("", fileXml)).Write(xmlValid);
                     signature = Stamping.BusinessLayer.BLCryptographicService.MakeSignaturePKI(cadenaOriginal, fileKey, password,"sha2");
 
                     this._document.NumCert = cer.CertificateInf.SerialNumber;

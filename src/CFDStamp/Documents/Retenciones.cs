@@ -151,7 +151,7 @@ namespace CFDStamp.Documents
 
             string serializedRetenciones = Serializer.SerializeObject<DSLCommon.CFDI.Retenciones>(_document);
 
-            var serviceControlTag = new GetStampedControlTag().getStampedControlTagRetenciones(_controlTag);
+            var serviceControlTag = new CFDStamp.Utilities.GetStampedControlTag().getStampedControlTagRetenciones(_controlTag);
             var comprobante = new RetencionesService.getStampResult();
 
             if (!isDemo)

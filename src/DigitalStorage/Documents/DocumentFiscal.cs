@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
 using DSLCommon;
 using SaciReferences.ConfigurationServices;
 
@@ -26,6 +29,35 @@ namespace DigitalStorage.Documents
         protected virtual string SerializeDocument()
         {
             return Serializer.SerializeObject(_document);
+        }
+
+        /// <summary>
+        /// Esquemas (en la carpeta PathXSD) contra los que se valida el documento.
+        /// </summary>
+        protected abstract string[] SchemaFiles();
+
+        /// <summary>
+        /// Serializa el documento y lo valida contra sus esquemas.
+        /// </summary>
+        public ValidateXMLResponse ValidateDocument(string timeZone)
+        {
+            string xml = SerializeDocument();
+            List<string> errors = new List<string>();
+            XmlReaderSettings settings = new XmlReaderSettings { ValidationType = ValidationType.Schema };
+            string xsdPath = _config.GetValue("DigitalStorage", "AppSettings", "PathXSD");
+            foreach (string xsd in SchemaFiles())
+                settings.Schemas.Add(null, Path.Combine(xsdPath, xsd));
+            settings.ValidationEventHandler += (sender, args) => errors.Add(args.Message);
+            try
+            {
+                using (XmlReader reader = XmlReader.Create(new StringReader(xml), settings))
+                    while (reader.Read()) { }
+            }
+            catch (XmlException ex)
+            {
+                errors.Add(ex.Message);
+            }
+            return new ValidateXMLResponse { HasError = errors.Count > 0, ErrorMessage = errors.ToArray(), xmlValid = xml };
         }
 
         /// <summary>
