@@ -142,6 +142,41 @@ namespace DigitalStorage
         }
 
         /// <summary>
+        /// Índice que guarda el documento (los guid de los documentos son únicos en el almacén).
+        /// </summary>
+        private static string IndexOf(string documentGuid)
+        {
+            string root = Path.GetFullPath(new ConfigurationClient().GetValue("DigitalStorage", "AppSettings", "StoragePath"));
+            string file = Directory.Exists(root) ? Directory.GetFiles(root, documentGuid + ".xml", SearchOption.AllDirectories).FirstOrDefault() : null;
+            if (file == null)
+                throw new ExceptionDSL("El documento " + documentGuid + " no existe en el almacén.", "12103");
+            return Path.GetFileName(Path.GetDirectoryName(file));
+        }
+
+        public Certificado getCertificateComplete(string sessionId, string certificateId)
+        {
+            return getCertificateCompleteWOSession(IndexOf(certificateId), certificateId, null);
+        }
+
+        public void SetMetadataApp(string sessionId, string documentId, MetadataAppType type, string value)
+        {
+            Documents.DocumentMetaData document = new Documents.DocumentMetaData(new Guid(documentId), IndexOf(documentId));
+            document.GetMetadata();
+            document.SetMetadataApp(new MetadataAppParam { AppType = type, ValueProperty = value });
+            document.SetMetadata();
+        }
+
+        public void SaveUpdateDocumentStatus(string indexName, DocumentStatus status, int documentType)
+        {
+            DocumentStatus.Save(indexName, status, documentType);
+        }
+
+        public void SaveUpdateDocumentStatusError(ExceptionDSL error, string indexName, string documentId, int documentType)
+        {
+            DocumentStatus.Save(indexName, new DocumentStatus { DocumentGuid = new Guid(documentId), Status = (int)MetadataEstatus.TimbradoFallido, iError = error.Code, ErrorMessage = error.Message }, documentType);
+        }
+
+        /// <summary>
         /// Certificado con su llave guardado en el índice.
         /// </summary>
         public Certificado getCertificateCompleteWOSession(string indexName, string certificateGuid, string rfc)

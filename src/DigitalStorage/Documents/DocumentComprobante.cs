@@ -38,8 +38,10 @@ namespace DigitalStorage.Documents
 
         public string GetDocument()
         {
-            if (_xml == null)
+            if (string.IsNullOrEmpty(_xml))
             {
+                if (_metaDocument.Document == null)
+                    GetMetadata();
                 XmlElement body = GetBody();
                 _xml = body == null ? "" : body.OuterXml;
             }
@@ -50,6 +52,19 @@ namespace DigitalStorage.Documents
         {
             _xml = xml;
             SetDocumentBody();
+        }
+
+        /// <summary>
+        /// Agrega las aplicaciones de metadatos de la sección metadataapp de los parámetros (llave: tipo de aplicación).
+        /// </summary>
+        public void SetMetadataApp(DocumentParameters parameters)
+        {
+            foreach (Parameter parameter in parameters.GetParameterItems("metadataapp"))
+            {
+                MetadataAppType type;
+                if (Enum.TryParse(parameter.Key, out type))
+                    SetMetadataApp(new MetadataAppParam { AppType = type, ValueProperty = parameter.Value });
+            }
         }
 
         public override void SetDocument(Metadata metadata)
