@@ -39,8 +39,13 @@ namespace DSLCommon
             }
         }
 
+        /// <summary>
+        /// Objeto del XML; sin XML, el valor por omisión de T.
+        /// </summary>
         public static T DeserializeObject<T>(string xml)
         {
+            if (string.IsNullOrWhiteSpace(xml))
+                return default(T);
             XmlSerializer serializer = CreateSerializer(typeof(T));
             using (XmlReader reader = XmlReader.Create(new StringReader(xml)))
             {

@@ -177,6 +177,14 @@ namespace DigitalStorage
         }
 
         /// <summary>
+        /// XML del cuerpo de un documento del índice.
+        /// </summary>
+        public string GetXMLString(string indexName, string documentGuid)
+        {
+            return new Documents.DocumentComprobante(indexName, new Guid(documentGuid)).GetDocument();
+        }
+
+        /// <summary>
         /// Certificado con su llave guardado en el índice.
         /// </summary>
         public Certificado getCertificateCompleteWOSession(string indexName, string certificateGuid, string rfc)

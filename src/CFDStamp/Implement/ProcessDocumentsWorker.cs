@@ -301,7 +301,7 @@ namespace CFDStamp.Implement
             WorkerLog.WorkerLogger("IdDocument: " + activeRow.IdDocAPP.Valor + " GetDocuments: Valida que ya esten todos los documentos en PCRDD. ", activeRow.IdEmpresa.Valor, "------------------processReceivedDocuments------------------");
 			while ( ended < length) 
 			{
-				foreach(InfoResult result in PSRDDInterface.GetDocumentsStatus(infoRequestParams).InfoResult )
+				foreach(var result in PSRDDInterface.GetDocumentsStatus(infoRequestParams).InfoResult )
                 {
 					if(result.Status == Status.Ready )
 					    ended ++;

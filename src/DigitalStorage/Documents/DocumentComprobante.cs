@@ -22,7 +22,7 @@ namespace DigitalStorage.Documents
         }
 
         /// <summary>
-        /// Pone el XML en el cuerpo de los metadatos con el tipo de comprobante que indica su raíz y versión.
+        /// Pone el XML en el cuerpo de los metadatos, con el tipo de comprobante que indican su raíz y versión.
         /// </summary>
         public void SetDocumentBody()
         {
@@ -30,9 +30,10 @@ namespace DigitalStorage.Documents
             doc.LoadXml(_xml);
             XmlElement root = doc.DocumentElement;
             string version = root.GetAttribute("version") + root.GetAttribute("Version");
-            _metaDocument.Type = root.LocalName == "Retenciones" ? MetadataType.Retencion
-                : root.LocalName != "Comprobante" ? MetadataType.Other
-                : version.StartsWith("2") ? MetadataType.CFD : MetadataType.CFDI;
+            if (root.LocalName == "Retenciones")
+                _metaDocument.Type = MetadataType.Retencion;
+            else if (root.LocalName == "Comprobante")
+                _metaDocument.Type = version.StartsWith("2") ? MetadataType.CFD : MetadataType.CFDI;
             SetBody(root, DocumentType.XML, _xml);
         }
 

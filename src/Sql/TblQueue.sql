@@ -1,0 +1,27 @@
+-- Cola de documentos del PSRDD (CFDStamp.TblQueue), que lee y actualiza BDSession.
+CREATE TABLE IF NOT EXISTS "TblQueue" (
+    "IdDocAPP" varchar(36) NOT NULL PRIMARY KEY,
+    "IdDocPSRDD" varchar(36),
+    "Estado" varchar(20),
+    "APPComentario" varchar(50),
+    "LlaveAPP" varchar(50),
+    "FechaPeticion" timestamp,
+    "BandProceso" integer,
+    "HashDocto" varchar(50),
+    "TipoDoctoPSRDD" integer,
+    "RFC" varchar(15),
+    "TipoDoctoADD" integer,
+    "NoOperacion" varchar(36),
+    "CodError" varchar(10),
+    "DescError" varchar(4000),
+    "TipoError" integer,
+    "TipoAplication" integer,
+    "VerCodigo" varchar(36),
+    "NumSerie" varchar(36),
+    "ActCodigo" varchar(36),
+    "SitCodigo" varchar(36),
+    "FileName" varchar(36),
+    "StatusAck" integer,
+    "IdEmpresa" varchar(36) NOT NULL,
+    "Prioridad" integer NOT NULL
+);
