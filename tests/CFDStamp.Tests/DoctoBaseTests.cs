@@ -19,7 +19,8 @@ namespace CFDStamp.Tests
     /// </summary>
     public sealed class PacServer : IDisposable
     {
-        public const string Url = "http://127.0.0.1:8091";
+        /// <summary>The stand-in's address, from the PAC service setting.</summary>
+        public static readonly string Url = "http://" + new SaciReferences.ConfigurationServices.ConfigurationClient().GetValue("Fiscal", "AppSettings", "URLPACService").Split('/')[0];
         private readonly Process _server;
 
         public PacServer()
@@ -27,7 +28,7 @@ namespace CFDStamp.Tests
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             Directory.CreateDirectory("Descargas");
             string script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/pac_server.py"));
-            _server = Process.Start(new ProcessStartInfo("/usr/bin/python3", "\"" + script + "\" 8091 Descargas") { UseShellExecute = false, RedirectStandardOutput = true });
+            _server = Process.Start(new ProcessStartInfo("/usr/bin/python3", "\"" + script + "\" " + new Uri(Url).Port + " Descargas") { UseShellExecute = false, RedirectStandardOutput = true });
             _server.StandardOutput.ReadLine();
             Certificate = Convert.FromBase64String(new WebClient().DownloadString(Url + "/certificado"));
         }

@@ -70,7 +70,7 @@ namespace CFDStamp.Tests
         private static Process StartFtp(string folder)
         {
             string script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/sat_ftp.py"));
-            Process ftp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "\"" + script + "\" \"" + folder + "\" 2121 sat sat") { UseShellExecute = false, RedirectStandardOutput = true });
+            Process ftp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "\"" + script + "\" \"" + folder + "\" " + new Uri(new SaciReferences.ConfigurationServices.ConfigurationClient().GetValue("Fiscal", "AppSettings", "FTPListSAT")).Port + " sat sat") { UseShellExecute = false, RedirectStandardOutput = true });
             ftp.StandardOutput.ReadLine();
             return ftp;
         }
