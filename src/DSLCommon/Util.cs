@@ -34,6 +34,34 @@ namespace DSLCommon
         }
 
         /// <summary>
+        /// Valida el XML contra los esquemas (archivos XSD); los mensajes de error quedan en la respuesta.
+        /// </summary>
+        public static ValidateXMLResponse ValidateXml(string xml, System.Collections.Generic.IEnumerable<string> schemaFiles)
+        {
+            System.Collections.Generic.List<string> errors = new System.Collections.Generic.List<string>();
+            XmlReaderSettings settings = new XmlReaderSettings { ValidationType = ValidationType.Schema };
+            settings.ValidationEventHandler += (sender, args) => errors.Add(args.Message);
+            try
+            {
+                foreach (string file in schemaFiles)
+                {
+                    XmlDocument xsd = new XmlDocument();
+                    xsd.Load(file);
+                    string target = xsd.DocumentElement.GetAttribute("targetNamespace");
+                    if (!settings.Schemas.Contains(target))
+                        settings.Schemas.Add(target, file);
+                }
+                using (XmlReader reader = XmlReader.Create(new StringReader(xml), settings))
+                    while (reader.Read()) { }
+            }
+            catch (XmlException ex)
+            {
+                errors.Add(ex.Message);
+            }
+            return new ValidateXMLResponse { HasError = errors.Count > 0, ErrorMessage = errors.ToArray(), xmlValid = xml };
+        }
+
+        /// <summary>
         /// Quita los caracteres que no son válidos en XML 1.0.
         /// </summary>
         public static string removeInvalidCharacters(string xml)

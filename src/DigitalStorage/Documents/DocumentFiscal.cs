@@ -1,7 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Xml;
+using System.Linq;
 using DSLCommon;
 using SaciReferences.ConfigurationServices;
 
@@ -41,23 +40,8 @@ namespace DigitalStorage.Documents
         /// </summary>
         public ValidateXMLResponse ValidateDocument(string timeZone)
         {
-            string xml = SerializeDocument();
-            List<string> errors = new List<string>();
-            XmlReaderSettings settings = new XmlReaderSettings { ValidationType = ValidationType.Schema };
             string xsdPath = _config.GetValue("DigitalStorage", "AppSettings", "PathXSD");
-            foreach (string xsd in SchemaFiles())
-                settings.Schemas.Add(null, Path.Combine(xsdPath, xsd));
-            settings.ValidationEventHandler += (sender, args) => errors.Add(args.Message);
-            try
-            {
-                using (XmlReader reader = XmlReader.Create(new StringReader(xml), settings))
-                    while (reader.Read()) { }
-            }
-            catch (XmlException ex)
-            {
-                errors.Add(ex.Message);
-            }
-            return new ValidateXMLResponse { HasError = errors.Count > 0, ErrorMessage = errors.ToArray(), xmlValid = xml };
+            return Util.ValidateXml(SerializeDocument(), SchemaFiles().Select(xsd => Path.Combine(xsdPath, xsd)));
         }
 
         /// <summary>
