@@ -72,12 +72,12 @@ namespace CFDStamp.Tests
 
             ProcessDocumentsWorkerMonitor.RelateSessionWorker();
 
+            Assert.True(WaitFor(() => Row(toRetry).Estado.Valor == "0", 20));
             Assert.True(WaitFor(() => Row(toValidate).Estado.Valor == "4", 20));
             TblQueue refused = Row(toValidate);
             Assert.Equal("1401", refused.CodError.Valor);
             Assert.Contains("licencia", refused.DescError.Valor);
             Assert.Equal("1", refused.BandProceso.Valor);
-            Assert.Equal("0", Row(toRetry).Estado.Valor);
             Assert.Equal("1", Row(done).BandProceso.Valor);
             Assert.Equal("1", Row(failed).BandProceso.Valor);
         }
