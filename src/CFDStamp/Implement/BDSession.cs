@@ -13,13 +13,11 @@ namespace CFDStamp.Implement
     public class BDSession
     {
         private readonly TblBase _table;
-        private readonly string _applicationId;
         private readonly NpgsqlConnection _connection;
 
         public BDSession(TblBase table, string applicationId)
         {
             _table = table;
-            _applicationId = applicationId;
             _connection = new NpgsqlConnection(new ConfigurationClient().GetValue("CFDStamp", "AppSettings", "QueueConnectionString"));
         }
 
