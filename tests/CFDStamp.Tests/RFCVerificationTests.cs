@@ -43,7 +43,8 @@ namespace CFDStamp.Tests
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Descargas", "avisos.txt"), "Aviso de mantenimiento");
             RFCVerificationServices service = new RFCVerificationServices();
 
-            Assert.Equal("Aviso de mantenimiento", service.getFileContentByHttps("avisos.txt", PacServer.Url + "/Descargas"));
+            for (int i = 0; i < 3; i++)
+                Assert.Equal("Aviso de mantenimiento", service.getFileContentByHttps("avisos.txt", PacServer.Url + "/Descargas"));
             Assert.Equal("", service.getFileContentByHttps("no-existe.txt", PacServer.Url + "/Descargas"));
         }
     }

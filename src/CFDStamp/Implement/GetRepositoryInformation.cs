@@ -43,7 +43,7 @@ namespace CFDStamp.Implement {
         request.Credentials = CredentialCache.DefaultCredentials;
         request.Timeout = 10 * 60 * 1000;
 
-        str = request.GetResponse().GetResponseStream();
+        using (str = request.GetResponse().GetResponseStream())
 
         using (var ms = new MemoryStream()) {
           str.CopyTo(ms);

@@ -308,7 +308,7 @@ namespace CFDStamp.Implement.Certificate
 				request.Credentials = CredentialCache.DefaultCredentials;
 				request.Timeout = 600000;
 
-				Stream objStream = request.GetResponse().GetResponseStream();
+				using (Stream objStream = request.GetResponse().GetResponseStream())
 				using (MemoryStream objMemoryStream = new MemoryStream())
 				{
 					objStream.CopyTo(objMemoryStream);
