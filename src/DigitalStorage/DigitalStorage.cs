@@ -18,6 +18,8 @@ namespace DigitalStorage
     public class DigitalStorage : IDigitalStorage
     {
         private static readonly object _lock = new object();
+        // Carpeta de lote de los documentos que aún no se integran al índice ("<índice>/<guid>").
+        private static readonly Dictionary<string, string> _batches = new Dictionary<string, string>();
 
         internal static string IndexFolder(string indexName)
         {
@@ -25,15 +27,23 @@ namespace DigitalStorage
             return Directory.CreateDirectory(Path.Combine(Path.GetFullPath(root), indexName)).FullName;
         }
 
-        internal static Metadata Read(string indexName, Guid guidDocument)
+        /// <summary>
+        /// Metadatos del documento en el índice; con inBatch, también los de un documento que aún está en su carpeta de lote.
+        /// </summary>
+        internal static Metadata Read(string indexName, Guid guidDocument, bool inBatch = false)
         {
-            string file = Path.Combine(IndexFolder(indexName), guidDocument + ".xml");
+            string file = Path.Combine(IndexFolder(indexName), guidDocument + ".xml"), folder;
             lock (_lock)
+            {
+                if (inBatch && !File.Exists(file) && _batches.TryGetValue(indexName + "/" + guidDocument, out folder))
+                    file = Path.Combine(folder, guidDocument + ".xml");
                 return File.Exists(file) ? Serializer.DeserializeObject<Metadata>(File.ReadAllText(file)) : null;
+            }
         }
 
         /// <summary>
-        /// Guarda los metadatos en la carpeta indicada; en el índice, con las referencias que esperaban al documento.
+        /// Guarda los metadatos en la carpeta indicada; en el índice, con las referencias que esperaban al documento
+        /// (el documento que aún está en su carpeta de lote se guarda en ella).
         /// </summary>
         internal static void Write(string indexName, Metadata metadata, string folder = null)
         {
@@ -41,7 +51,11 @@ namespace DigitalStorage
                 metadata.TimeStamp = DateTime.Now;
             lock (_lock)
             {
-                if (string.IsNullOrEmpty(folder))
+                string key = indexName + "/" + metadata.GuidDocument;
+                if (!string.IsNullOrEmpty(folder))
+                    _batches[key] = folder;
+                else if (_batches.TryGetValue(key, out folder) && File.Exists(Path.Combine(folder, metadata.GuidDocument + ".xml"))) { }
+                else
                 {
                     folder = IndexFolder(indexName);
                     string pending = Path.Combine(folder, "references", metadata.GuidDocument + ".xml");
@@ -137,7 +151,11 @@ namespace DigitalStorage
             if (!Directory.Exists(folder))
                 return;
             foreach (string file in Directory.GetFiles(folder, "*.xml"))
+            {
+                lock (_lock)
+                    _batches.Remove(indexName + "/" + Path.GetFileNameWithoutExtension(file));
                 Write(indexName, Serializer.DeserializeObject<Metadata>(File.ReadAllText(file)));
+            }
             Directory.Delete(folder, true);
         }
 

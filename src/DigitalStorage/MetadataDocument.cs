@@ -35,7 +35,7 @@ namespace DigitalStorage
         /// </summary>
         public virtual Metadata GetMetadata()
         {
-            Metadata metadata = DigitalStorage.Read(_indexName, GuidDocument);
+            Metadata metadata = DigitalStorage.Read(_indexName, GuidDocument, true);
             if (metadata == null)
                 throw new ExceptionDSL("El documento " + GuidDocument + " no existe en el almacén.", "12103");
             SetDocument(metadata);
@@ -72,13 +72,25 @@ namespace DigitalStorage
         }
 
         /// <summary>
-        /// Agrega la aplicación de metadatos, o reemplaza la del mismo tipo.
+        /// Agrega la aplicación de metadatos, o reemplaza la del mismo tipo; en el almacén "SQL", también en el documento
+        /// ya guardado en el índice.
         /// </summary>
         public void SetMetadataApp(MetadataAppParam param)
         {
-            List<XmlElement> apps = (_metaDocument.MetadataApp.Any ?? new XmlElement[0]).Where(a => a.GetAttribute("AppType") != param.AppType.ToString()).ToList();
-            apps.Add(Serializer.GetXMLElement(Serializer.SerializeObject(param.Value, param.TypeValue)));
-            _metaDocument.MetadataApp.Any = apps.ToArray();
+            _metaDocument.MetadataApp.Any = WithApp(_metaDocument.MetadataApp.Any, param);
+            Metadata stored = StorageTypeList.getActualStorageName(_indexName, "company") == "SQL" ? DigitalStorage.Read(_indexName, GuidDocument) : null;
+            if (stored == null)
+                return;
+            stored.MetadataApp = stored.MetadataApp ?? new MetadataMetadataApp();
+            stored.MetadataApp.Any = WithApp(stored.MetadataApp.Any, param);
+            DigitalStorage.Write(_indexName, stored);
+        }
+
+        private static XmlElement[] WithApp(XmlElement[] apps, MetadataAppParam param)
+        {
+            List<XmlElement> result = (apps ?? new XmlElement[0]).Where(a => a.GetAttribute("AppType") != param.AppType.ToString()).ToList();
+            result.Add(Serializer.GetXMLElement(Serializer.SerializeObject(param.Value, param.TypeValue)));
+            return result.ToArray();
         }
 
         public void AddReference(MetadataDocumentRef reference)

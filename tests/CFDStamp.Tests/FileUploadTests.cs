@@ -147,6 +147,28 @@ namespace CFDStamp.Tests
                 Assert.Equal(stored.GuidDocument, again["otra-vez.xml"].Result.DuplicatedGuid);
                 Assert.Equal("UUID", again["addenda.xml"].Result.DuplicatedField);
                 Assert.Equal(stored.GuidDocument, again["addenda.xml"].Result.DuplicatedGuid);
+
+                Dictionary<string, ValidationDocument> batch = Process(index, Upload("retencion.xml", "retenciones.xml"), Upload("retencion-copia.xml", "retenciones.xml"))
+                    .ListDocuments.ToDictionary(d => d.FileName);
+                Assert.Equal(batch["retencion.xml"].GuidDocument, batch["retencion-copia.xml"].Result.DuplicatedGuid);
+                Assert.DoesNotContain(batch["retencion-copia.xml"].Result.ValidationItemResult, i => i.codeValidation == "99");
+                Assert.Single(Stored(index), m => m.Hash == Stored(index).Single(r => r.GuidDocument == batch["retencion.xml"].GuidDocument).Hash);
+            }
+
+            string sqlIndex = "upload-" + Guid.NewGuid().ToString("N");
+            using (new TestSettings("Default", "SQL"))
+            {
+                string guid = Process(sqlIndex, Upload("factura.xml", "cfdi33.xml")).ListDocuments.Single().GuidDocument;
+                FileUploadProvider reupload = new FileUploadProvider(new List<UploadDocument> { Upload("otra-vez.xml", "cfdi33.xml") }, Session(sqlIndex), Guid.NewGuid().ToString());
+                reupload.setMetadataChargingProcess(new MetadataChargingProcess { Referencia = "R-2", Observaciones = "", Responsable = "", Proceso = "P-2" });
+                reupload.ValidateDocuments();
+                reupload.ProcessDocuments();
+                reupload.SaveDocuments();
+
+                Assert.Equal("Se actualizaron los datos de: Referencia, Proceso", reupload.ListDocuments.Single().MetaDataModifiedStrings);
+                Metadata copy = Stored(sqlIndex).Single(m => m.GuidDocument == guid);
+                Assert.Equal("P-2", App(copy, MetadataAppType.Process));
+                Assert.Equal("R-2", App(copy, MetadataAppType.ReferenceApp));
             }
         }
 
