@@ -7,11 +7,14 @@ download area.
 POST /PACService/Timbrado/<type>       PACParams10 JSON. Answers FAIL (code 401) as for an account without balance,
                                        unless a test's own request set the account paid (POST /control/paid; POST
                                        /control/unpaid undoes it). When paid: FAIL for XML it cannot read or without
-                                       seal, CAPTCHA while AdditionalInformation lacks "Confirmacion", else SUCCESS
-                                       with a TFD (1.1 for CFDI, 1.0 for Retenciones) sealed with its own certificate.
+                                       seal; CAPTCHA while AdditionalInformation lacks "Confirmacion", with a new
+                                       random code for the document (kept by its seal) drawn in the PNG; FAIL
+                                       (CFDI33128) for a "Confirmacion" that is not that code; else SUCCESS with a TFD
+                                       (1.1 for CFDI, 1.0 for Retenciones) sealed with its own certificate.
 POST /PACService/ServiciosAdicionales/<service>   answers the service name with the posted request.
 GET  /certificado                      the stand-in's certificate (DER, base64), to trust its timbres.
-GET  /captcha                          an HTML page with the captcha image inline (PNG, base64).
+GET  /captcha                          an HTML page with the last captcha image inline (PNG, base64).
+GET  /control/captcha                  the last code asked for, for a test's own request.
 GET  /Descargas/<md5(name)>.txt        the file <name> of DOWNLOAD_FOLDER, base64-encoded (as CipUtility decodes).
 """
 import base64
@@ -19,6 +22,7 @@ import datetime
 import hashlib
 import json
 import os
+import random
 import struct
 import subprocess
 import sys
@@ -29,7 +33,8 @@ import zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 CERT_NUMBER = "20001000000300099992"
-STATE = {"paid": False}
+STATE = {"paid": False, "captcha": ""}
+CODES = {}
 WORK = tempfile.mkdtemp(prefix="pac-")
 KEY = os.path.join(WORK, "pac.key")
 subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", KEY, "-out", os.path.join(WORK, "pac.pem"),
@@ -70,23 +75,37 @@ def stamp(document_type, request):
         root = ET.fromstring(request["Body"]["XmlString"].encode("utf-8"))
     except (ET.ParseError, KeyError, TypeError):
         return fail("301", "El XML no se puede leer")
-    if not any(k in ("Sello", "sello") for k in root.attrib):
+    seal = next((v for k, v in root.attrib.items() if k in ("Sello", "sello")), None)
+    if seal is None:
         return fail("302", "El documento no tiene sello")
     info = {i.get("Key"): i.get("Value") for i in request.get("AdditionalInformation") or []}
     if not info.get("Confirmacion"):
+        CODES[seal] = STATE["captcha"] = "%05d" % random.randrange(100000)
         return {"ResultType": "CAPTCHA",
-                "ResponseList": [{"ResponseType": "IMAGEN_CONFIRMACION", "ResponseValue": json.dumps({"Imagen": png_base64()})},
+                "ResponseList": [{"ResponseType": "IMAGEN_CONFIRMACION", "ResponseValue": json.dumps({"Imagen": png_base64(CODES[seal])})},
                                  {"ResponseType": "URL_CONFIRMACION", "ResponseValue": "http://127.0.0.1:%d/captcha" % PORT}],
                 "ErrorMessages": [{"Code": "CFDI33127", "Message": "Se requiere la clave de confirmación", "Detail": ""}]}
+    if CODES.get(seal) != info["Confirmacion"]:
+        return fail("CFDI33128", "El código de confirmación no corresponde con el XML")
+    del CODES[seal]
     kind, tfd = timbre(root, document_type)
     return {"ResultType": "SUCCESS", "ResponseList": [{"ResponseType": kind, "ResponseValue": tfd}], "ErrorMessages": []}
 
 
-def png_base64():
-    """An 8x8 gray PNG with a dark diagonal."""
-    rows = b"".join(b"\x00" + bytes(40 if x == y else 220 for x in range(8)) for y in range(8))
+# Digits 0-9 in a 3x5 bitmap font, row by row.
+FONT = ["111101101101111", "010110010010111", "111001111100111", "111001111001111", "101101111001001",
+        "111100111001111", "111100111101111", "111001001001001", "111101111101111", "111101111001111"]
+
+
+def png_base64(code):
+    """A gray PNG with the code's digits drawn dark, each font cell 4x4 pixels."""
+    scale, width, height = 4, 4 * len(code) + 1, 7
+    def dark(x, y):
+        digit, col = divmod(x - 1, 4)
+        return 0 <= digit < len(code) and col < 3 and 1 <= y <= 5 and FONT[int(code[digit])][(y - 1) * 3 + col] == "1"
+    rows = b"".join(b"\x00" + bytes(40 if dark(x // scale, y // scale) else 220 for x in range(width * scale)) for y in range(height * scale))
     chunk = lambda kind, data: struct.pack(">I", len(data)) + kind + data + struct.pack(">I", zlib.crc32(kind + data))
-    png = b"\x89PNG\r\n\x1a\n" + chunk(b"IHDR", struct.pack(">IIBBBBB", 8, 8, 8, 0, 0, 0, 0)) + chunk(b"IDAT", zlib.compress(rows)) + chunk(b"IEND", b"")
+    png = b"\x89PNG\r\n\x1a\n" + chunk(b"IHDR", struct.pack(">IIBBBBB", width * scale, height * scale, 8, 0, 0, 0, 0)) + chunk(b"IDAT", zlib.compress(rows)) + chunk(b"IEND", b"")
     return base64.b64encode(png).decode()
 
 
@@ -115,7 +134,9 @@ class Handler(BaseHTTPRequestHandler):
         if self.path == "/certificado":
             return self.answer(200, base64.b64encode(CERTIFICATE), "text/plain")
         if self.path == "/captcha":
-            return self.answer(200, '<html><body><img alt="captcha" src="data:image/png;base64,%s"/></body></html>' % png_base64(), "text/html")
+            return self.answer(200, '<html><body><img alt="captcha" src="data:image/png;base64,%s"/></body></html>' % png_base64(STATE["captcha"]), "text/html")
+        if self.path == "/control/captcha":
+            return self.answer(200, STATE["captcha"], "text/plain")
         if self.path.startswith("/Descargas/") and DOWNLOADS:
             wanted = self.path[len("/Descargas/"):].replace(".txt", "")
             for name in os.listdir(DOWNLOADS):

@@ -40,6 +40,12 @@ namespace CFDStamp.Tests
             new WebClient().UploadString(Url + "/control/" + (paid ? "paid" : "unpaid"), "");
         }
 
+        /// <summary>The last confirmation code the stand-in asked for.</summary>
+        public string Captcha()
+        {
+            return new WebClient().DownloadString(Url + "/control/captcha");
+        }
+
         public void Dispose()
         {
             _server.Kill();
@@ -138,7 +144,12 @@ namespace CFDStamp.Tests
                     Assert.True(File.Exists(Path.Combine("StrTmp", guid + ".cph")));
                     Assert.Equal("TimbradoPendienteCaptcha", FileUploadTests.App(new DocumentMetaData(guid, index).GetMetadata(), MetadataAppType.Status));
 
-                    parameters.Parameters.Add(new Parameter { Section = "AdditionalInformation", Key = "Confirmacion", Value = "5813" });
+                    Parameter confirmation = new Parameter { Section = "AdditionalInformation", Key = "Confirmacion", Value = "no-es" };
+                    parameters.Parameters.Add(confirmation);
+                    Assert.Equal("CFDI33128", Assert.Throws<ExceptionDSL>(() => docto.Stamp()).Code);
+                    Assert.Equal("TimbradoPendienteCaptcha", FileUploadTests.App(new DocumentMetaData(guid, index).GetMetadata(), MetadataAppType.Status));
+
+                    confirmation.Value = _pac.Captcha();
                     docto.Stamp();
                 }
                 finally
