@@ -43,7 +43,7 @@ namespace BusinessLayer
 namespace CFDStamp
 {
     /// <summary>
-    /// BusinessLayer.MakeCert for the callers of the CFDStamp namespaces.
+    /// BusinessLayer.MakeCert para quienes lo llaman desde los espacios de nombres CFDStamp.
     /// </summary>
     public class MakeCert : BusinessLayer.MakeCert { }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -12,19 +11,13 @@ namespace DSLCommon
 {
     public static class Util
     {
-        private static readonly ConcurrentDictionary<string, XslCompiledTransform> _transforms = new ConcurrentDictionary<string, XslCompiledTransform>();
-
         /// <summary>
         /// Aplica la transformación XSLT de la cadena original al XML.
         /// </summary>
         public static string generaCadenaOriginal(string xsltPath, string xml)
         {
-            XslCompiledTransform xslt = _transforms.GetOrAdd(Path.GetFullPath(xsltPath), path =>
-            {
-                XslCompiledTransform t = new XslCompiledTransform();
-                t.Load(path);
-                return t;
-            });
+            XslCompiledTransform xslt = new XslCompiledTransform();
+            xslt.Load(Path.GetFullPath(xsltPath));
             using (XmlReader reader = XmlReader.Create(new StringReader(xml.Replace("\uFEFF", ""))))
             using (StringWriter writer = new StringWriter())
             {

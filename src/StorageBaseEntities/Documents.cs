@@ -3,8 +3,8 @@ using DSLCommon;
 
 namespace StorageBaseEntities
 {
-    // The documents of the "SQL" storage type: the same documents on the same store; the SQL storage's searches
-    // answer term rows, and its references to documents not yet indexed wait for them (DigitalStorage.DigitalStorage).
+    // Documentos del tipo de almacén "SQL": los mismos documentos en el mismo almacén; sus búsquedas responden renglones
+    // de términos, y sus referencias a documentos aún no indexados esperan a que se integren (DigitalStorage.DigitalStorage).
 
     public class DocumentComprobante : DigitalStorage.Documents.DocumentComprobante
     {

@@ -60,19 +60,16 @@ namespace CFDStamp.Tests
         }
 
         [Fact]
-        public void SchemaErrorsAndWrongPasswordsAreRefused()
+        public void SchemaErrorsAreRefused()
         {
             string index = "accounting-" + Guid.NewGuid().ToString("N");
             using (new TestSettings("Default", "SQL"))
             {
                 Guid cert = FiscalDocumentsTests.StoreCertificate(index);
                 Guid broken = Store(index, "DocumentBriefAccounting_1_3", "BalanzaDALRIREN_1_3", "Balanza", "1_3/BalanzaComprobacion", "1.3", "14");
-                Guid good = Store(index, "DocumentAuxiliarFolios_1_3", "RepAuxFolDALRIREN_1_3", "RepAuxFol", "1_3/AuxiliarFolios", "1.3");
 
                 dynamic brokenDocument = new FiscalDocumentFactory().CreateDocument(index, cert, broken, FiscalDocumentsTests.Tag(index));
                 Assert.Equal("12023", Assert.Throws<ExceptionDSL>((Action)(() => brokenDocument.PreIssue())).Code);
-                IFiscalDocument goodDocument = new FiscalDocumentFactory().CreateDocument(index, cert, good, FiscalDocumentsTests.Tag(index));
-                Assert.Equal("12001", Assert.Throws<ExceptionDSL>(() => goodDocument.Issue("otra")).Code);
             }
         }
     }

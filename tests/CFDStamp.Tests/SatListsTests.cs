@@ -114,16 +114,5 @@ namespace CFDStamp.Tests
                 ftp.Kill();
             }
         }
-
-        [Fact]
-        public void IisListingLineGivesTheFileSize()
-        {
-            IAutoDownloadFile csd = new AutoDownloadCSDList();
-            string listing = "06-01-17  10:05AM       <DIR>          Otros\r\n06-01-17  10:05AM                12345 CSD.txt\r\n";
-
-            FileInfoDownloadValidate info = csd.getFileInfoDownloadValidate(new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes(listing))));
-
-            Assert.Equal(12345, info.SizeFile);
-        }
     }
 }

@@ -5,6 +5,7 @@ using System.Text;
 using DSLCommon;
 using Stamping.BusinessLayer;
 using System.IO;
+using PSRDD;
 using CFDStamp;
 using CFDStamp.Utilities;
 using Validator;

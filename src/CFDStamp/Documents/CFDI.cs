@@ -13,6 +13,7 @@ using DigitalStorage.Documents;
 using DSLCommon;
 using CFDStamp.Utilities;
 using DSLCommon.CFDI;
+using CFDStamp.Validations;
 using DSLCommon.Utilities;
 
 namespace CFDStamp.Documents

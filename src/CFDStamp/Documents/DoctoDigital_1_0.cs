@@ -5,6 +5,8 @@ using DigitalStorage.Documents;
 using DSLCommon;
 using DSLCommon.CFDI;
 using CFDStamp.Utilities;
+using CFDStamp.Stamping2;
+using CFDStamp.Validations;
 using DigitalStorage;
 using StorageBaseEntities;
 

@@ -9,6 +9,7 @@ using System.Reflection;
 
 using CFDStamp.Implement.Validation;
 using CFDStamp.Documents;
+using CFDStamp.Entities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;

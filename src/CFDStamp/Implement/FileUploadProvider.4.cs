@@ -10,6 +10,7 @@ using ptsLogging = Microsoft.Practices.EnterpriseLibrary.Logging;
 using System.Security.Cryptography;
 using System.Xml.Schema;
 using System.ServiceModel;
+using PSRDD.Client;
 using SaciReferences.DigitalStorageServices;
 
 namespace CFDStamp.Implement

@@ -32,7 +32,7 @@ namespace CFDStamp.Utilities
 namespace CFDStamp
 {
     /// <summary>
-    /// CFDStamp.Utilities.ComprobanteXML for the callers of the CFDStamp namespaces.
+    /// CFDStamp.Utilities.ComprobanteXML para quienes lo llaman desde los espacios de nombres CFDStamp.
     /// </summary>
     public class ComprobanteXML : Utilities.ComprobanteXML { }
 }
@@ -40,7 +40,7 @@ namespace CFDStamp
 namespace Stamping.BusinessLayer
 {
     /// <summary>
-    /// CFDStamp.Utilities.ComprobanteXML for the callers of Stamping.BusinessLayer.
+    /// CFDStamp.Utilities.ComprobanteXML para quienes lo llaman desde Stamping.BusinessLayer.
     /// </summary>
     public class ComprobanteXML : CFDStamp.Utilities.ComprobanteXML { }
 }

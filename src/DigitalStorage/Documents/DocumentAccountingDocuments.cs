@@ -1,4 +1,4 @@
-// The electronic-accounting documents of the store (SAT standards 1.1 and 1.3).
+// Documentos de la contabilidad electrónica del almacén (estándares 1.1 y 1.3 del SAT).
 using System;
 using DSLCommon;
 
