@@ -49,8 +49,7 @@ def sign(text, digest):
     return base64.b64encode(out.stdout).decode()
 
 
-def timbre(xml_root, document_type):
-    seal = next((v for k, v in xml_root.attrib.items() if k in ("Sello", "sello")), None)
+def timbre(seal, document_type):
     now = datetime.datetime.now().strftime("%Y-%m-%dT%H:%M:%S")
     uid = str(uuid.uuid4()).upper()
     ns = 'xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital"'
@@ -88,7 +87,7 @@ def stamp(document_type, request):
     if CODES.get(seal) != info["Confirmacion"]:
         return fail("CFDI33128", "El código de confirmación no corresponde con el XML")
     del CODES[seal]
-    kind, tfd = timbre(root, document_type)
+    kind, tfd = timbre(seal, document_type)
     return {"ResultType": "SUCCESS", "ResponseList": [{"ResponseType": kind, "ResponseValue": tfd}], "ErrorMessages": []}
 
 

@@ -54,8 +54,7 @@ namespace DigitalStorage
                 string key = indexName + "/" + metadata.GuidDocument;
                 if (!string.IsNullOrEmpty(folder))
                     _batches[key] = folder;
-                else if (_batches.TryGetValue(key, out folder) && File.Exists(Path.Combine(folder, metadata.GuidDocument + ".xml"))) { }
-                else
+                else if (!_batches.TryGetValue(key, out folder) || !File.Exists(Path.Combine(folder, metadata.GuidDocument + ".xml")))
                 {
                     folder = IndexFolder(indexName);
                     string pending = Path.Combine(folder, "references", metadata.GuidDocument + ".xml");

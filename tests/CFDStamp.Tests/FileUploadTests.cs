@@ -152,7 +152,8 @@ namespace CFDStamp.Tests
                     .ListDocuments.ToDictionary(d => d.FileName);
                 Assert.Equal(batch["retencion.xml"].GuidDocument, batch["retencion-copia.xml"].Result.DuplicatedGuid);
                 Assert.DoesNotContain(batch["retencion-copia.xml"].Result.ValidationItemResult, i => i.codeValidation == "99");
-                Assert.Single(Stored(index), m => m.Hash == Stored(index).Single(r => r.GuidDocument == batch["retencion.xml"].GuidDocument).Hash);
+                List<Metadata> inStore = Stored(index);
+                Assert.Single(inStore, m => m.Hash == inStore.Single(r => r.GuidDocument == batch["retencion.xml"].GuidDocument).Hash);
             }
 
             string sqlIndex = "upload-" + Guid.NewGuid().ToString("N");
