@@ -48,5 +48,7 @@ namespace SaciReferences.ConfigurationServices
         }
 
         public void Close() { }
+
+        public void Abort() { }
     }
 }

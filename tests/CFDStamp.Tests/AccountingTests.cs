@@ -15,11 +15,11 @@ namespace CFDStamp.Tests
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
         }
 
-        private static Guid Store(string index, string baseType, string xmlClass, string root, string ns, string version, string mes = "05")
+        private static Guid Store(string index, string baseType, string xmlClass, string root, string ns, string version, out object document, string mes = "05")
         {
             string xml = "<ce:" + root + " xmlns:ce=\"www.sat.gob.mx/esquemas/ContabilidadE/" + ns + "\" Version=\"" + version + "\" RFC=\"AAA010101AAA\" Mes=\"" + mes + "\" Anio=\"2017\">"
                 + "<ce:Ctas NumCta=\"101\" Desc=\"Caja\" SaldoIni=\"10.00\"/></ce:" + root + ">";
-            object document = typeof(Serializer).GetMethod("DeserializeObject").MakeGenericMethod(typeof(Metadata).Assembly.GetType("DSLCommon.CFDI." + xmlClass)).Invoke(null, new object[] { xml });
+            document = typeof(Serializer).GetMethod("DeserializeObject").MakeGenericMethod(typeof(Metadata).Assembly.GetType("DSLCommon.CFDI." + xmlClass)).Invoke(null, new object[] { xml });
             dynamic stored = Activator.CreateInstance(typeof(Metadata).Assembly.GetType("DigitalStorage.Documents." + baseType), index, Guid.NewGuid(), document, "");
             stored.SetDocumentBody();
             stored.SetMetadata();
@@ -43,7 +43,7 @@ namespace CFDStamp.Tests
             using (new TestSettings("Default", storageType))
             {
                 Guid cert = FiscalDocumentsTests.StoreCertificate(index);
-                Guid guid = Store(index, baseType, xmlClass, root, ns, version);
+                Guid guid = Store(index, baseType, xmlClass, root, ns, version, out object xmlDocument);
 
                 IFiscalDocument document = new FiscalDocumentFactory().CreateDocument(index, cert, guid, FiscalDocumentsTests.Tag(index));
                 ((dynamic)document).PreIssue();
@@ -56,6 +56,10 @@ namespace CFDStamp.Tests
                 Assert.Contains("|101|Caja|10.00||", document.GetOriginalStringComprobante());
                 Assert.Equal("30001000000300023708", body.GetAttribute("noCertificado"));
                 Assert.True(FiscalDocumentsTests.SealVerifies(document, body.GetAttribute("Sello"), "SHA1"));
+
+                // Sin certificado el documento también da su cadena original.
+                IFiscalDocument withoutCertificate = (IFiscalDocument)Activator.CreateInstance(document.GetType(), index, guid, xmlDocument, FiscalDocumentsTests.Tag(index));
+                Assert.StartsWith("||" + version + "|AAA010101AAA|05|2017|", withoutCertificate.GetOriginalStringComprobante());
             }
         }
 
@@ -66,7 +70,7 @@ namespace CFDStamp.Tests
             using (new TestSettings("Default", "SQL"))
             {
                 Guid cert = FiscalDocumentsTests.StoreCertificate(index);
-                Guid broken = Store(index, "DocumentBriefAccounting_1_3", "BalanzaDALRIREN_1_3", "Balanza", "1_3/BalanzaComprobacion", "1.3", "14");
+                Guid broken = Store(index, "DocumentBriefAccounting_1_3", "BalanzaDALRIREN_1_3", "Balanza", "1_3/BalanzaComprobacion", "1.3", out _, "14");
 
                 dynamic brokenDocument = new FiscalDocumentFactory().CreateDocument(index, cert, broken, FiscalDocumentsTests.Tag(index));
                 Assert.Equal("12023", Assert.Throws<ExceptionDSL>((Action)(() => brokenDocument.PreIssue())).Code);

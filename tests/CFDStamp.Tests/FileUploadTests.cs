@@ -205,9 +205,15 @@ namespace CFDStamp.Tests
                 apps = new List<MetadataApps> { new MetadataApps { AppType = MetadataAppType.NotesApp, Value = "nota" } }
             };
 
-            foreach (UploadDocumentMetadata upload in new[] { withDocument, byKey })
+            var unknownKey = new UploadDocumentMetadata
             {
-                FileUploadProvider provider = new FileUploadProvider(new List<UploadDocumentMetadata> { upload }, Session(index), Guid.NewGuid().ToString());
+                keyField = "ReferenceApp", keyValue = "R-0",
+                apps = new List<MetadataApps> { new MetadataApps { AppType = MetadataAppType.NotesApp, Value = "de otro" } }
+            };
+
+            foreach (UploadDocumentMetadata[] uploads in new[] { new[] { withDocument }, new[] { byKey, unknownKey } })
+            {
+                FileUploadProvider provider = new FileUploadProvider(uploads.ToList(), Session(index), Guid.NewGuid().ToString());
                 provider.ValidateDocumentsMetadata();
                 provider.ProcessDocumentsMetadata();
                 provider.SaveDocuments();

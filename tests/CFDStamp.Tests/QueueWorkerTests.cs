@@ -32,10 +32,20 @@ namespace CFDStamp.Tests
             }
         }
 
-        private static void Insert(string id, string estado, string bandProceso = "0")
+        private static void Insert(string id, string estado, string bandProceso = "0", string tipoDocto = "1")
         {
             Sql("INSERT INTO \"TblQueue\" (\"IdDocAPP\", \"Estado\", \"BandProceso\", \"HashDocto\", \"RFC\", \"TipoDoctoPSRDD\", \"NumSerie\", \"SitCodigo\", \"ActCodigo\", \"IdEmpresa\", \"Prioridad\") "
-                + "VALUES ('" + id + "', '" + estado + "', " + bandProceso + ", 'hash', 'AAA010101AAA', 1, 'SERIE-1', 'SITIO-1', 'ACT-1', '" + Guid.NewGuid() + "', 1)");
+                + "VALUES ('" + id + "', '" + estado + "', " + bandProceso + ", 'hash', 'AAA010101AAA', " + tipoDocto + ", 'SERIE-1', 'SITIO-1', 'ACT-1', '" + Guid.NewGuid() + "', 1)");
+        }
+
+        private static int FreeStreams(Func<bool> load, Action release)
+        {
+            int streams = 0;
+            while (load())
+                streams++;
+            for (int i = 0; i < streams; i++)
+                release();
+            return streams;
         }
 
         private static TblQueue Row(string id)
@@ -61,19 +71,30 @@ namespace CFDStamp.Tests
             Insert(toRetry, "5");
             Insert(done, "101", "1");
             Insert(failed, "4");
+            string withoutType = Guid.NewGuid().ToString(), withoutOperation = Guid.NewGuid().ToString(), toDownload = Guid.NewGuid().ToString();
+            Insert(withoutType, "0", tipoDocto: "NULL");
+            Insert(withoutOperation, "1");
+            Insert(toDownload, "3");
 
             ProcessDocumentsWorkerMonitor.LoadConfig();
-            int streams = 0;
-            while (ProcessDocumentsWorkerMonitor.LoadStreamUpload())
-                streams++;
-            Assert.Equal(6, streams);
-            for (int i = 0; i < streams; i++)
-                ProcessDocumentsWorkerMonitor.ReleaseStreamUpload();
+            Assert.Equal(6, FreeStreams(ProcessDocumentsWorkerMonitor.LoadStreamUpload, ProcessDocumentsWorkerMonitor.ReleaseStreamUpload));
+            int downloads = 0;
+            while (ProcessDocumentsWorkerMonitor.LoadStreamDownload())
+                downloads++;
 
             ProcessDocumentsWorkerMonitor.RelateSessionWorker();
 
             Assert.True(WaitFor(() => Row(toRetry).Estado.Valor == "0", 20));
             Assert.True(WaitFor(() => Row(toValidate).Estado.Valor == "4", 20));
+            Assert.True(WaitFor(() => Row(withoutType).Estado.Valor == "4" && Row(withoutOperation).Estado.Valor == "4", 20));
+            Assert.Equal("100", Row(withoutOperation).CodError.Valor);
+            // Un renglón que no tomó lugar de descarga no libera el de otro.
+            Assert.False(ProcessDocumentsWorkerMonitor.LoadStreamDownload());
+            for (int i = 0; i < downloads; i++)
+                ProcessDocumentsWorkerMonitor.ReleaseStreamDownload();
+            Assert.True(WaitFor(() => Row(toDownload).Estado.Valor == "4" && Row(toRetry).Estado.Valor == "4", 30));
+            Assert.True(WaitFor(() => FreeStreams(ProcessDocumentsWorkerMonitor.LoadStreamUpload, ProcessDocumentsWorkerMonitor.ReleaseStreamUpload) == 6
+                && FreeStreams(ProcessDocumentsWorkerMonitor.LoadStreamDownload, ProcessDocumentsWorkerMonitor.ReleaseStreamDownload) == 10, 5));
             TblQueue refused = Row(toValidate);
             Assert.Equal("1401", refused.CodError.Valor);
             Assert.Contains("licencia", refused.DescError.Valor);

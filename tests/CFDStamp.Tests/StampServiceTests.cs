@@ -66,6 +66,9 @@ namespace CFDStamp.Tests
             Assert.Equal(TypeValidationResult.OK, Check(satSeal, "2.8"));
             Assert.Equal(TypeValidationResult.Error, Check(cfdSeal, "4.10"));
             Assert.Equal(TypeValidationResult.Error, Check(noTimbre, "4.4"));
+
+            string timbre10 = Doc("cfdi33.xml").Replace("Version=\"1.1\" UUID", "version=\"1.0\" UUID").Replace("SelloCFD=", "selloCFD=").Replace("NoCertificadoSAT=", "noCertificadoSAT=").Replace("SelloSAT=", "selloSAT=");
+            Assert.Equal(TypeValidationResult.OK, Check(new StampService().ValidateReceptionComprobante(Base64(timbre10), "BBB010101BBB"), "4.10"));
         }
 
         [Fact]
@@ -115,13 +118,16 @@ namespace CFDStamp.Tests
             Assert.Equal("R1", result.Number);
         }
 
-        [Fact]
-        public void TextThatIsNotXmlFailsWellFormedness()
+        [Theory]
+        [InlineData("esto no es XML")]
+        [InlineData("<cfdi:Comprobante xmlns:cfdi=\"http://www.sat.gob.mx/cfd/3\" Version=\"3.3\"><cfdi:Emisor Rfc=\"AAA010101AAA\"/></cfdi:Comprobante>")]
+        public void DocumentThatIsNotRecognizedFailsWellFormedness(string xml)
         {
-            ValidationResult result = new StampService().ValidateReceptionComprobante(Base64("esto no es XML"), "BBB010101BBB");
+            ValidationResult result = new StampService().ValidateReceptionComprobante(Base64(xml), "BBB010101BBB");
 
             Assert.False(result.IsValid);
             Assert.Equal(TypeValidationResult.Error, Check(result, "1.2"));
+            Assert.All(result.ValidationItemResult, i => Assert.StartsWith("1.", i.codeValidation));
         }
     }
 }

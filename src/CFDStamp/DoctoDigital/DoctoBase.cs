@@ -128,6 +128,9 @@ namespace CFDStamp.DoctoDigital
 
       public void Issue()
       {
+         Guid guid = Guid.NewGuid();
+         string pathKey = guid + ".key";
+         string pathCer = guid + ".xml";
          try
          { 
             ValidateXMLResponse validateBody = null;
@@ -180,9 +183,6 @@ namespace CFDStamp.DoctoDigital
             }
 
             string cadenaBase = GetOriginalStringComprobante();   
-            Guid guid = Guid.NewGuid();
-            string pathKey = guid + ".key";
-            string pathCer = guid + ".xml";
 
             byte[] aux;
             string firma = "";
@@ -209,14 +209,16 @@ namespace CFDStamp.DoctoDigital
             }
             //Se guarda el documento en API.Stamping
             _comprobante.SetDocument(_paramsBase.GetParameterItem("document", "xml").Value);
-
-            File.Delete(pathKey);
-            File.Delete(pathCer);
          }
          catch (Exception ex)
          {
             Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, TraceEventType.Error, "CFDI.Issue", null));
             throw ex;
+         }
+         finally
+         {
+            File.Delete(pathKey);
+            File.Delete(pathCer);
          }
       }
 

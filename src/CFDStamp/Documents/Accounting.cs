@@ -29,6 +29,7 @@ namespace CFDStamp.Documents
             DSLCommon.CFDI.Polizas_1_1 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
+            this._pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             this._controlTag = controlTag;
         }
 
@@ -83,12 +84,11 @@ namespace CFDStamp.Documents
                 {
                     throw new DSLCommon.ExceptionDSL(responseCert.GetErrorMessageFromArray(responseCert.ErrorMessage), "12001");
                 }
+                Guid g = Guid.NewGuid();
+                string pathName = g + ".key";
+                string file = g + ".xml";
                 try
                 {
-                    Guid g = Guid.NewGuid();
-                    string pathName = g + ".key";
-                    string file = g + ".xml";
-
                     string sello = "";
 
                     Certificado cert = (Certificado)documentCertificate.GetDocument();
@@ -104,9 +104,6 @@ namespace CFDStamp.Documents
                     _document.noCertificado = cert.CertificateInf.SerialNumber;
                     _document.Sello = sello;
                     _document.Certificado = cert.LlavePublica;
-
-                    File.Delete(pathName);
-                    File.Delete(file);
                 }
                 catch (Exception exception)
                 {
@@ -118,6 +115,11 @@ namespace CFDStamp.Documents
 
                     throw exception;
 
+                }
+                finally
+                {
+                    File.Delete(pathName);
+                    File.Delete(file);
                 }
 
                 response = this.ValidateDocument(_controlTag.timeZone);

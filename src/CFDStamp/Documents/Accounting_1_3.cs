@@ -36,6 +36,7 @@ namespace CFDStamp.Documents
             , ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
+            this._pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             this._controlTag = controlTag;
         }
 
@@ -107,12 +108,11 @@ namespace CFDStamp.Documents
                 {
                     throw new ExceptionDSL(responseCert.GetErrorMessageFromArray(responseCert.ErrorMessage), "12001");
                 }
+                Guid g = Guid.NewGuid();
+                string pathName = g + ".key";
+                string file = g + ".xml";
                 try
                 {
-                    Guid g = Guid.NewGuid();
-                    string pathName = g + ".key";
-                    string file = g + ".xml";
-
                     string sello = "";
 
                     byte[] buffer = Convert.FromBase64String(cert.LlavePrivada);
@@ -126,9 +126,6 @@ namespace CFDStamp.Documents
                     _document.noCertificado = cert.CertificateInf.SerialNumber;
                     _document.Sello = sello;
                     _document.Certificado = cert.LlavePublica;
-
-                    File.Delete(pathName);
-                    File.Delete(file);
                 }
                 catch (Exception exception)
                 {
@@ -140,6 +137,11 @@ namespace CFDStamp.Documents
 
                     throw exception;
 
+                }
+                finally
+                {
+                    File.Delete(pathName);
+                    File.Delete(file);
                 }
 
                 response = this.ValidateDocument(_controlTag.timeZone);

@@ -34,6 +34,7 @@ namespace CFDStamp.Documents
         public AuxiliarCtas(string indexName, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtas document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document,controlTag.timeZone)
         {
+            _pathXSLT = Convert.ToString(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"));
             _controlTag = controlTag;
         }
 
@@ -80,11 +81,11 @@ namespace CFDStamp.Documents
                 if (validateChainResponse.HasError)
                     throw new ExceptionDSL(validateChainResponse.GetErrorMessageFromArray(validateChainResponse.ErrorMessage), "12001");//Invalid certificate chain
 
+                Guid guidFile = Guid.NewGuid();
+                string strFileKeyPEM = guidFile + ".key";
+                string strFileXML = guidFile + ".xml";
                 try
                 {
-                    Guid guidFile = Guid.NewGuid();
-                    string strFileKeyPEM = guidFile + ".key";
-                    string strFileXML = guidFile + ".xml";
                     string strSignature = "";
 
                     Certificado certificado = (Certificado)documentCertificate.GetDocument();
@@ -102,16 +103,17 @@ namespace CFDStamp.Documents
                     _document.Sello = strSignature;
 
                     _document.Certificado = certificado.LlavePublica;
-
-                    File.Delete(strFileKeyPEM);
-                    File.Delete(strFileXML);
-
                 }
                 catch (Exception e)
                 {
                     string msgErrorMsg = e.Message + " | ";
                     Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(e) + " || " + e.StackTrace, "ExceptionHandling", 1, 1, TraceEventType.Error, "AuxiliarCtas.Issue", null));
                     throw e;
+                }
+                finally
+                {
+                    File.Delete(strFileKeyPEM);
+                    File.Delete(strFileXML);
                 }
 
                 ValidateXMLResponse response = base.ValidateDocument(_controlTag.timeZone);

@@ -37,6 +37,7 @@ namespace CFDStamp.Documents
         public AuxiliarFolios_1_3(string indexName, Guid guidDocument, RepAuxFolDALRIREN_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document,controlTag.timeZone)
         {
+            _pathXSLT = Convert.ToString(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"));
             _controlTag = controlTag;
         }
 
@@ -96,11 +97,11 @@ namespace CFDStamp.Documents
                 if (validateChainResponse.HasError)
                     throw new ExceptionDSL(validateChainResponse.GetErrorMessageFromArray(validateChainResponse.ErrorMessage), "12001");//Invalid certificate chain
 
+                Guid guidFile = Guid.NewGuid();
+                string strFileKeyPEM = guidFile + ".key";
+                string strFileXML = guidFile + ".xml";
                 try
                 {
-                    Guid guidFile = Guid.NewGuid();
-                    string strFileKeyPEM = guidFile + ".key";
-                    string strFileXML = guidFile + ".xml";
                     string strSignature = "";
 
                     byte[] btPrivateKey = Convert.FromBase64String(certificado.LlavePrivada);
@@ -117,16 +118,17 @@ namespace CFDStamp.Documents
                     _document.Sello = strSignature;
 
                     _document.Certificado = certificado.LlavePublica;
-
-                    File.Delete(strFileKeyPEM);
-                    File.Delete(strFileXML);
-
                 }
                 catch (Exception e)
                 {
                     string msgErrorMsg = e.Message + " | ";
                     Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(e) + " || " + e.StackTrace, "ExceptionHandling", 1, 1, TraceEventType.Error, "AuxiliarFolios.Issue", null));
                     throw e;
+                }
+                finally
+                {
+                    File.Delete(strFileKeyPEM);
+                    File.Delete(strFileXML);
                 }
 
                 ValidateXMLResponse response = base.ValidateDocument(_controlTag.timeZone);

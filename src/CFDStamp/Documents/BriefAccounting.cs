@@ -31,6 +31,7 @@ namespace CFDStamp.Documents
         public BriefAccounting(string indexName, Guid guidDocument, Balanza_1_1 document, ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
         {
+            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 
@@ -79,11 +80,11 @@ namespace CFDStamp.Documents
                     throw new ExceptionDSL(responseCer.GetErrorMessageFromArray(responseCer.ErrorMessage), "12001");
 
                 ValidateXMLResponse response2;
+                Guid pseudoSession = System.Guid.NewGuid();
+                string keyPath = pseudoSession + ".key";
+                string filePath = pseudoSession + ".xml";
                 try
                 {
-                    Guid pseudoSession = System.Guid.NewGuid();
-                    string keyPath = pseudoSession + ".key";
-                    string filePath = pseudoSession + ".xml";
                     string sign = "";
 
                     Certificado obj = (Certificado)ds.GetDocument();
@@ -99,15 +100,17 @@ namespace CFDStamp.Documents
                     _document.noCertificado = obj.CertificateInf.SerialNumber;
                     _document.Sello = sign;
                     _document.Certificado = obj.LlavePublica;
-
-                    System.IO.File.Delete(keyPath);
-                    System.IO.File.Delete(filePath);
                 }
                 catch (Exception ex)
                 {
                     string errorMessage = ex.Message + " | ";
                     Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "BriefAccounting.Issue", null));
                     throw ex;
+                }
+                finally
+                {
+                    System.IO.File.Delete(keyPath);
+                    System.IO.File.Delete(filePath);
                 }
 
                 response2 = ValidateDocument(_controlTag.timeZone);

@@ -33,6 +33,7 @@ namespace CFDStamp.Documents
         public BriefAccounting_1_3(string indexName, Guid guidDocument, BalanzaDALRIREN_1_3 document, ControlTagSaci controlTag) :
           base(indexName, guidDocument, document, controlTag.timeZone)
         {
+            _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 
@@ -94,11 +95,11 @@ namespace CFDStamp.Documents
                     throw new ExceptionDSL(responseCer.GetErrorMessageFromArray(responseCer.ErrorMessage), "12001");
 
                 ValidateXMLResponse response2;
+                Guid pseudoSession = System.Guid.NewGuid();
+                string keyPath = pseudoSession + ".key";
+                string filePath = pseudoSession + ".xml";
                 try
                 {
-                    Guid pseudoSession = System.Guid.NewGuid();
-                    string keyPath = pseudoSession + ".key";
-                    string filePath = pseudoSession + ".xml";
                     string sign = "";
 
                     var certificate = Convert.FromBase64String(obj.LlavePrivada);
@@ -112,15 +113,17 @@ namespace CFDStamp.Documents
                     _document.noCertificado = obj.CertificateInf.SerialNumber;
                     _document.Sello = sign;
                     _document.Certificado = obj.LlavePublica;
-
-                    System.IO.File.Delete(keyPath);
-                    System.IO.File.Delete(filePath);
                 }
                 catch (Exception ex)
                 {
                     string errorMessage = ex.Message + " | ";
                     Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "BriefAccounting.Issue", null));
                     throw ex;
+                }
+                finally
+                {
+                    System.IO.File.Delete(keyPath);
+                    System.IO.File.Delete(filePath);
                 }
 
                 response2 = ValidateDocument(_controlTag.timeZone);

@@ -119,11 +119,11 @@ namespace CFDStamp.Documents
                 throw exDSL;
             }
 
+            Guid guidFile = Guid.NewGuid();
+            string fileKey = guidFile + ".key";
+            string fileXml = guidFile + ".xml";
             try
             {
-                Guid guidFile = Guid.NewGuid();
-                string fileKey = guidFile + ".key";
-                string fileXml = guidFile + ".xml";
                 string signature = "";
                 byte[] llavePrivada = System.Convert.FromBase64String(cer.LlavePrivada);
 
@@ -134,14 +134,17 @@ namespace CFDStamp.Documents
                 this._document.noCertificado = cer.CertificateInf.SerialNumber;
                 this._document.sello = signature;
                 this._document.certificado = cer.LlavePublica;
-                File.Delete(fileKey);
-                File.Delete(fileXml);
             }
             catch (Exception ex)
             {
                 ex.Message.ToString();
                 Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "CFDI.Issue", null));
                 throw ex;
+            }
+            finally
+            {
+                File.Delete(fileKey);
+                File.Delete(fileXml);
             }
 
             if (addenda.Any != null)

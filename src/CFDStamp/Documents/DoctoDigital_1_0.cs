@@ -90,11 +90,11 @@ namespace CFDStamp.Documents
                 }
 
                 #region Sello
+                Guid guidFile = Guid.NewGuid();
+                string fileKey = guidFile + ".key";
+                string fileXml = guidFile + ".xml";
                 try
                 {
-                    Guid guidFile = Guid.NewGuid();
-                    string fileKey = guidFile + ".key";
-                    string fileXml = guidFile + ".xml";
                     string signature = "";
                     byte[] llavePrivada = System.Convert.FromBase64String(cer.LlavePrivada);
 
@@ -105,14 +105,17 @@ namespace CFDStamp.Documents
                     this._document.NumCert = cer.CertificateInf.SerialNumber;
                     this._document.Firma = signature;
                     this._document.Cert = cer.LlavePublica;
-                    File.Delete(fileKey);
-                    File.Delete(fileXml);
                 }
                 catch (Exception ex)
                 {
                     ex.Message.ToString();
                     Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "DoctoDigital.Issue", null));
                     throw ex;
+                }
+                finally
+                {
+                    File.Delete(fileKey);
+                    File.Delete(fileXml);
                 }
                 #endregion
 

@@ -94,11 +94,11 @@ namespace CFDStamp.Documents
 
                 string originalStr = this.GetOriginalString(xml.Trim().Replace("\uFEFF", ""));
 
+                Guid tempFileName = System.Guid.NewGuid();
+                string keyFile = tempFileName + ".key";
+                string xmlFile = tempFileName + ".xml";
                 try
                 {
-                    Guid tempFileName = System.Guid.NewGuid();
-                    string keyFile = tempFileName + ".key";
-                    string xmlFile = tempFileName + ".xml";
                     string sello = "";
                     byte[] ar = Convert.FromBase64String(_certificade.LlavePrivada);
                     MakeCert.WriteCertificate(keyFile, ar);
@@ -109,15 +109,17 @@ namespace CFDStamp.Documents
                     sello = BLCryptographicService.MakeSignaturePKI(originalStr, (string)keyFile, password);
                     _document.Sello = sello;
                     _document.Cert = _certificade.LlavePublica;
-
-                    //Eliminar archivos temporales
-                    File.Delete(keyFile);
-                    File.Delete(xmlFile);
                 }
                 catch (Exception ex)
                 {
                     Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Retenciones.Issue", null));
                     throw ex;
+                }
+                finally
+                {
+                    //Eliminar archivos temporales
+                    File.Delete(keyFile);
+                    File.Delete(xmlFile);
                 }
 
                 ValidateXMLResponse validateDoc2 = this.ValidateDocument(this._controlTag.timeZone);

@@ -455,6 +455,7 @@ namespace CFDStamp.Implement
                     {
                         if (d.Document.Result.IsDuplicated || d.Document.Document == null)
                         {
+                            guidDocument = string.Empty;
                             foreach (string r in rowSearchGuid.rows)
                             {
                                 guidDocument = Path.GetFileNameWithoutExtension(r);

@@ -155,6 +155,7 @@ namespace CFDStamp.Implement
                         {
                             activeRow.CodError.Valor = uploadFileSharingResult.ErrorContent.Code.ToString();
                             activeRow.DescError.Valor = uploadFileSharingResult.ErrorContent.Message;
+                            activeRow.Estado.Valor = "4";
                             WorkerLog.WorkerLogger("IdDocument: " + activeRow.IdDocAPP.Valor + " FileUploadFail: Hubo error al subir el archivo: " + uploadFileSharingResult.ErrorContent, activeRow.IdEmpresa.Valor, "------------------processStatusRow------------------");
                         }
                     }//Fin Case RequestFile
@@ -212,8 +213,8 @@ namespace CFDStamp.Implement
             }//Fin Switch
 
 			//Actualizamos el estatus del registro en base de datos
-            ProcessDocumentsWorkerMonitor.ReleaseStreamUpload();
 			actualWorker.dbManager.ActualizaRegistro(activeRow, primaryKeyFilter);
+            ProcessDocumentsWorkerMonitor.ReleaseStreamUpload();
 
 
 
@@ -298,6 +299,7 @@ namespace CFDStamp.Implement
 			infoRequestParams.TokenGuid = activeRow.NoOperacion.Valor.ToString();
 
             int ended = 0;
+            activeRow.Estado.Valor = "3";//Lo obtenido en una ejecución interrumpida no se conserva: se obtiene de nuevo
             WorkerLog.WorkerLogger("IdDocument: " + activeRow.IdDocAPP.Valor + " GetDocuments: Valida que ya esten todos los documentos en PCRDD. ", activeRow.IdEmpresa.Valor, "------------------processReceivedDocuments------------------");
 			while ( ended < length) 
 			{
@@ -384,8 +386,8 @@ namespace CFDStamp.Implement
 			activeRow.Estado.Valor ="101";//Estampa en el ADD
 			WorkerLog.WorkerLogger("IdDocument: " + activeRow.IdDocAPP.Valor + " Termina proceso DPIVA.  ", activeRow.IdEmpresa.Valor, "------------------processReceivedDocuments------------------");
 			//Actualizamos el estatus del registro en base de datos
-            ProcessDocumentsWorkerMonitor.ReleaseStreamDownload();
 			actualWorker.dbManager.ActualizaRegistro(activeRow, primaryKeyFilter);
+            ProcessDocumentsWorkerMonitor.ReleaseStreamDownload();
 		}//Fin processReceivedDocuments
 
 		/// <summary>
@@ -418,6 +420,7 @@ namespace CFDStamp.Implement
 
                     foreach (TblQueue activeRow in lThisResult)
                     {
+                        string estado = activeRow.Estado.Valor;
                         try
                         {
                             TblQueue lPrimaryKeyFilter = new TblQueue();
@@ -439,6 +442,7 @@ namespace CFDStamp.Implement
                                                 processStatusRow(actualWorker, activeRow, lPrimaryKeyFilter);
                                             }).ContinueWith((t) =>
                                             {
+                                                ProcessDocumentsWorkerMonitor.ReleaseStreamUpload();
                                                 processException(actualWorker, t, activeRow);
 
                                             }, TaskContinuationOptions.OnlyOnFaulted);
@@ -476,6 +480,7 @@ namespace CFDStamp.Implement
                                                 processReceivedDocuments(actualWorker, activeRow, lPrimaryKeyFilter);
                                             }).ContinueWith((t) =>
                                             {
+                                                ProcessDocumentsWorkerMonitor.ReleaseStreamDownload();
                                                 processException(actualWorker, t, activeRow);
                                             }, TaskContinuationOptions.OnlyOnFaulted);
                                         }
@@ -497,7 +502,10 @@ namespace CFDStamp.Implement
                         }
                         catch (Exception ex)
                         {
-                            ProcessDocumentsWorkerMonitor.ReleaseStreamDownload();
+                            if (estado == "0")
+                                ProcessDocumentsWorkerMonitor.ReleaseStreamUpload();
+                            else if (estado == "3" || estado == "10" || estado == "11" || estado == "13")
+                                ProcessDocumentsWorkerMonitor.ReleaseStreamDownload();
                             ProcessError(actualWorker, activeRow, activeRow.IdDocAPP.Valor, 100, ex.Message);
                         }
 					}//Fin foreach
@@ -529,8 +537,9 @@ namespace CFDStamp.Implement
                 ProcessDocumentsWorkerMonitor.DeleteWorkerFromList(actualWorker);
 				actualWorker.dbManager.TerminaConexion();
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+                DSLErrorHandler.WriteError(ex, MethodBase.GetCurrentMethod().Name);
                 ProcessDocumentsWorkerMonitor.DeleteWorkerFromList(actualWorker);
 				actualWorker.dbManager.TerminaConexion();
             }//Fin try-catch principal

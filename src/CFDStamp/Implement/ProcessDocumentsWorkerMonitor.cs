@@ -68,7 +68,7 @@ namespace CFDStamp.Implement
             ProcessDocumentsWorkerMonitor.SIMULTANEOUSSTREAMSDOWNLOAD_MAX = 10;
           }
 
-          config.Close();
+          config.Abort();
         }
       }
     }
@@ -145,10 +145,13 @@ namespace CFDStamp.Implement
     public static void RelateSessionWorker()
     {
       ProcessDocumentsWorkerMonitor.LoadConfig();
-      if (!ListWorkers.Exists(
-        worker => worker.application == "CONTABILIDAD"))
+      lock (ListWorkers)
       {
-        ListWorkers.Add(new ProcessDocumentsWorker("CONTABILIDAD"));
+        if (!ListWorkers.Exists(
+          worker => worker.application == "CONTABILIDAD"))
+        {
+          ListWorkers.Add(new ProcessDocumentsWorker("CONTABILIDAD"));
+        }
       }
     }
 
@@ -158,7 +161,10 @@ namespace CFDStamp.Implement
     /// <param name="worker">Worker que controlo la operación</param>
     public static void DeleteWorkerFromList(Object worker)
     {
-      ListWorkers.Remove((ProcessDocumentsWorker)worker);
+      lock (ListWorkers)
+      {
+        ListWorkers.Remove((ProcessDocumentsWorker)worker);
+      }
     }
   }
 }

@@ -40,7 +40,7 @@ namespace CFDStamp.Implement {
                 file = new System.IO.FileInfo(e.FullPath);                
                 if (System.IO.File.Exists(e.FullPath) && file != null) {
                     int sleepTime = 1000;
-                    while (IsFileInUse) {
+                    while (IsFileInUse && System.IO.File.Exists(e.FullPath)) {
                         IsFileInUse = WatcherFileUpdate.IsFileInUse(file);
                         Thread.Sleep(sleepTime);
                     }

@@ -155,8 +155,7 @@ namespace CFDStamp.Utilities
                     if (nodeTarget != null)
                     {
                         nodeTarget.Attributes.Append(newAttribute); //Add New Attributte
-                        saveDocument();                            //Save Document
-                        return true;
+                        return saveDocument() == 1;                //Save Document
                     }
                 }
                 catch (Exception ex)

@@ -309,6 +309,7 @@ namespace CFDStamp.Implement.Validation
             }
             catch (Exception e)
             {
+                comprobanteInfo = null;
                 resultadoTemp.Add(new ValidationItemResult()
                 {
                     codeValidation = "1.2",

@@ -120,10 +120,20 @@ internal class ValidateTFD
 					if(xmlComprobante.SelectSingleNode("/*[local-name()='Comprobante']/@Sello")!=null)
 						comprobanteSello = xmlComprobante.SelectSingleNode("/*[local-name()='Comprobante']/@Sello").Value;
 
-					comprobanteSelloSAT = xmlTFD.Attributes["NoCertificadoSAT"].Value;
-					comprobanteSelloSATFactura = xmlTFD.Attributes["SelloSAT"].Value;
-					tfdCFDSello = xmlTFD.Attributes["SelloCFD"].Value;
-					tfdVersion = xmlTFD.Attributes["Version"].Value;
+					if (xmlTFD.Attributes["version"] != null)
+					{
+						comprobanteSelloSAT = xmlTFD.Attributes["noCertificadoSAT"].Value;
+						comprobanteSelloSATFactura = xmlTFD.Attributes["selloSAT"].Value;
+						tfdCFDSello = xmlTFD.Attributes["selloCFD"].Value;
+						tfdVersion = xmlTFD.Attributes["version"].Value;
+					}
+					else
+					{
+						comprobanteSelloSAT = xmlTFD.Attributes["NoCertificadoSAT"].Value;
+						comprobanteSelloSATFactura = xmlTFD.Attributes["SelloSAT"].Value;
+						tfdCFDSello = xmlTFD.Attributes["SelloCFD"].Value;
+						tfdVersion = xmlTFD.Attributes["Version"].Value;
+					}
 				}
 				break;
 			case DSLCommon.MetadataType.Recepcion_Retenciones:
@@ -154,7 +164,7 @@ internal class ValidateTFD
 				xmlTFD = xmlComprobante.SelectSingleNode("/*[local-name()='Comprobante']/*[local-name()='Complemento']/*[local-name()='TimbreFiscalDigital']");
 				if(xmlComprobante.SelectSingleNode("/*[local-name()='Comprobante']/@Sello")!=null)
 					comprobanteSello = xmlComprobante.SelectSingleNode("/*[local-name()='Comprobante']/@Sello").Value;
-				break;
+				goto case DSLCommon.MetadataType.Recepcion_Factura;
 		}
 
 		if (comprobante != null && xmlTFD != null)
