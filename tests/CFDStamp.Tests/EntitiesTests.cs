@@ -39,5 +39,32 @@ namespace CFDStamp.Tests
             Assert.Equal("Jalisco", taxPayer.StateName);
             Assert.Null(taxPayer.TownName);
         }
+
+        [Fact]
+        public void CustomerLoadsWithoutCountryColumns()
+        {
+            var table = new DataTable();
+            table.Columns.Add("CustomerID", typeof(Guid));
+            foreach (string c in new[] { "RFCID", "SocialReason", "RFC", "Street", "ExternalNumber", "InternalNumber", "Neighborhood", "ZipCode", "City",
+                "Reference", "Phone1", "Phone2", "Phone3", "Email" })
+                table.Columns.Add(c, typeof(string));
+            table.Columns.Add("Town", typeof(int));
+            table.Columns.Add("PriceID", typeof(int));
+            table.Columns.Add("Discounts", typeof(decimal));
+            table.Columns.Add("Consult", typeof(bool));
+            table.Columns.Add("Type", typeof(bool));
+            table.Rows.Add(table.NewRow());
+            table.Rows[0]["RFC"] = "BBB010101BBB";
+
+            var customer = new Customers("");
+            using (DataTableReader reader = table.CreateDataReader())
+            {
+                Assert.True(reader.Read());
+                customer.FillData(reader);
+            }
+
+            Assert.Equal("BBB010101BBB", customer.RFC);
+            Assert.Null(customer.CountryName);
+        }
     }
 }

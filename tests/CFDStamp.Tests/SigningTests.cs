@@ -35,7 +35,7 @@ namespace CFDStamp.Tests
             Assert.True(BLCryptographicService.validaSello(seal, Cadena, cert, oid));
             Assert.False(BLCryptographicService.validaSello(seal, Cadena.Replace("1160.00", "1170.00"), cert, oid));
             Assert.False(BLCryptographicService.validaSello(seal, Cadena, cert, oid == "MD5" ? "SHA1" : "MD5"));
-            Assert.Equal(digest != "sha256", BLCryptographicService.ValidateSignaturePKI(seal, Cadena, Convert.ToBase64String(Cer), digest));
+            Assert.True(BLCryptographicService.ValidateSignaturePKI(seal, Cadena, Convert.ToBase64String(Cer), digest));
         }
 
         [Fact]

@@ -351,7 +351,7 @@ namespace Stamping.BusinessLayer
 			proc.StartInfo.Arguments = string.Format("x509 -inform der -in \"{0}" + strNameFileCer + "\" -out \"{1}" + strNameFileCer + ".pem\" -passin env:OPENSSL_PASS", strPathCer, strPathCerPem);
 
 			proc.Start();
-			proc.WaitForExit(1000);
+			proc.WaitForExit();
 			proc.Close();
 
 			/////KEY.PEM/////
@@ -360,7 +360,7 @@ namespace Stamping.BusinessLayer
 			proc.StartInfo.Arguments = string.Format("pkcs8 -inform DER -in \"{0}" + strNameFileKey + "\" -out \"{1}" + strNameFileKey + ".pem\" -passin env:OPENSSL_PASS", strPathKey, strPathKeyPem);
 
 			proc.Start();
-			proc.WaitForExit(1000);
+			proc.WaitForExit();
 			proc.Close();
 
 
@@ -370,8 +370,11 @@ namespace Stamping.BusinessLayer
 			proc.StartInfo.Arguments = string.Format("pkcs12 -export -in \"{0}" + strNameFileCer + ".pem\" -inkey \"{1}" + strNameFileKey + ".pem\" -passin env:OPENSSL_PASS -out \"{2}" + NameFilePfx + "\" -passout env:OPENSSL_PASS", strPathCerPem, strPathKeyPem, strPFX);
 
 			proc.Start();
-			proc.WaitForExit(1000);
+			proc.WaitForExit();
 			proc.Close();
+
+			File.Delete(strPathCerPem + strNameFileCer + ".pem");
+			File.Delete(strPathKeyPem + strNameFileKey + ".pem");
 		}
 		private void OpenSSL(string PathFiles)
 		{
@@ -384,7 +387,7 @@ namespace Stamping.BusinessLayer
 			proc.StartInfo.Arguments = string.Format("x509 -inform der -in \"{0}" + strNameFileCer + "\" -out \"{1}" + rfc + ".cer.pem\" -passin env:OPENSSL_PASS", PathFiles, strPathCerPem);
 
 			proc.Start();
-			proc.WaitForExit(1000);
+			proc.WaitForExit();
 			proc.Close();
 
 			/////KEY.PEM/////
@@ -393,7 +396,7 @@ namespace Stamping.BusinessLayer
 			proc.StartInfo.Arguments = string.Format("pkcs8 -inform DER -in \"{0}" + strNameFileKey + "\" -out \"{1}" + rfc + ".key.pem\" -passin env:OPENSSL_PASS", PathFiles, strPathKeyPem);
 
 			proc.Start();
-			proc.WaitForExit(1000);
+			proc.WaitForExit();
 			proc.Close();
 
 
@@ -403,7 +406,7 @@ namespace Stamping.BusinessLayer
 			proc.StartInfo.Arguments = string.Format("pkcs12 -export -in \"{0}" + rfc + ".cer.pem\" -inkey \"{1}" + rfc + ".key.pem\" -passin env:OPENSSL_PASS -out \"{2}" + rfc + ".pfx\" -passout env:OPENSSL_PASS", strPathCerPem, strPathKeyPem, strPFX);
 
 			proc.Start();
-			proc.WaitForExit(1000);
+			proc.WaitForExit();
 			proc.Close();
 
 			DeletePem();
@@ -597,6 +600,8 @@ namespace Stamping.BusinessLayer
 				hash = CryptoSysPKI.HashAlgorithm.Md5;
 			else if(digestAlgorithm.ToLower() == "sha1")
 				hash = CryptoSysPKI.HashAlgorithm.Sha1;
+			else if(digestAlgorithm.ToLower() == "sha2" || digestAlgorithm.ToLower() == "sha256")
+				hash = CryptoSysPKI.HashAlgorithm.Sha256;
 
 			// convertir codigo normalizado
 			byte[] pkcsMsg = CryptoSysPKI.Rsa.EncodeMsgForSignature(keyLength, bytes, hash);

@@ -253,7 +253,7 @@ namespace Stamping.Common.Entities
                     this.CountryName = (DBNull.Value == readerInfo["CountryName"]) ? String.Empty : (string)readerInfo["CountryName"];
                 }
 
-                if (CountryName == null || "" == CountryName)
+                if ((CountryName == null || "" == CountryName) && this.HasColumn(readerInfo, "Country"))
                 {
                     this.CountryName = (DBNull.Value == readerInfo["Country"]) ? String.Empty : (string)readerInfo["Country"];
                 }
