@@ -211,12 +211,17 @@ namespace CFDStamp.Tests
                 apps = new List<MetadataApps> { new MetadataApps { AppType = MetadataAppType.NotesApp, Value = "de otro" } }
             };
 
-            foreach (UploadDocumentMetadata[] uploads in new[] { new[] { withDocument }, new[] { byKey, unknownKey } })
+            var certificate = new UploadDocumentMetadata { uploadDocument = Upload("emisor.cer", "emisor.cer"), apps = new List<MetadataApps>() };
+            var key = new UploadDocumentMetadata { uploadDocument = Upload("emisor.key", "emisor.key"), apps = new List<MetadataApps>() };
+
+            List<ValidationDocument> validated = new List<ValidationDocument>();
+            foreach (UploadDocumentMetadata[] uploads in new[] { new[] { withDocument, certificate, key }, new[] { byKey, unknownKey } })
             {
                 FileUploadProvider provider = new FileUploadProvider(uploads.ToList(), Session(index), Guid.NewGuid().ToString());
                 provider.ValidateDocumentsMetadata();
                 provider.ProcessDocumentsMetadata();
                 provider.SaveDocuments();
+                validated.AddRange(provider.ListDocuments);
             }
 
             Metadata stored = Stored(index).Single();
@@ -224,6 +229,7 @@ namespace CFDStamp.Tests
             Assert.Equal("R-9", App(stored, MetadataAppType.ReferenceApp));
             Assert.Equal("nota", App(stored, MetadataAppType.NotesApp));
             Assert.Equal("Sellado", App(stored, MetadataAppType.InvoiceStatus));
+            Assert.True(validated.Single(d => d.FileName == "emisor.cer").Result.IsValid);
         }
 
         [Theory]

@@ -91,6 +91,17 @@ namespace CFDStamp.Tests
         }
 
         [Fact]
+        public void EncodingCheckAcceptsUtf8TextAndRefusesInvalidBytes()
+        {
+            string xml = Doc("cfdi33.xml").Insert(Doc("cfdi33.xml").IndexOf("?>") + 2, "<!-- “€” -->");
+            byte[] broken = Encoding.UTF8.GetBytes(xml);
+            broken[Array.IndexOf(broken, (byte)0xE2)] = 0xFF;
+
+            Assert.Equal(TypeValidationResult.OK, Check(new StampService().ValidateReceptionComprobante(Base64(xml), "BBB010101BBB"), "1.1"));
+            Assert.Equal(TypeValidationResult.Error, Check(new StampService().ValidateReceptionComprobante(Convert.ToBase64String(broken), "BBB010101BBB"), "1.1"));
+        }
+
+        [Fact]
         public void EmisorRfcMustBeTheCertificateRfc()
         {
             ValidationResult result = new StampService().ValidateReceptionComprobante(Base64(Doc("cfd22.xml").Replace("rfc=\"AAA010101AAA\"", "rfc=\"DDD010101DDD\"")), "BBB010101BBB");

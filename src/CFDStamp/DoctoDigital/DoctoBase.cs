@@ -464,7 +464,7 @@ namespace CFDStamp.DoctoDigital
                 }
                 else
                 {
-                    throw new ExceptionDSL(ex.Message, "1100", ex.InnerException);
+                    throw new ExceptionDSL(ex.Message, "1100", ex);
                 }
             }
          }

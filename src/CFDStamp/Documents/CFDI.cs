@@ -361,7 +361,7 @@ namespace CFDStamp.Documents
                 }
             }
             
-            return DSLCommon.Serializer.DeserializeObject<DSLCommon.CFDI.TimbreFiscalDigital>(element.OuterXml);
+            return element == null ? null : DSLCommon.Serializer.DeserializeObject<DSLCommon.CFDI.TimbreFiscalDigital>(element.OuterXml);
         }
         #endregion
     }

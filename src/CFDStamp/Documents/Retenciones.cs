@@ -321,7 +321,7 @@ namespace CFDStamp.Documents
                 }
             }
 
-            return DSLCommon.Serializer.DeserializeObject<DSLCommon.CFDI.TimbreFiscalDigital>(xml.OuterXml);
+            return xml == null ? null : DSLCommon.Serializer.DeserializeObject<DSLCommon.CFDI.TimbreFiscalDigital>(xml.OuterXml);
         }
 
         public void FillMetadataAppRetenciones()

@@ -130,7 +130,7 @@ namespace CFDStamp.Implement
             }
             catch
             {
-                // Do nothing
+                retVal = false;
             }
 
             return retVal;

@@ -62,6 +62,7 @@ namespace CFDStamp.Implement
         {
 
             _listFilesMetadata = listFiles;
+            _listFiles = listFiles.Where(w => w.uploadDocument != null).Select(w => w.uploadDocument).ToList();
             _listDocuments = new List<ValidationDocument>();
             _listDocumentsMetadata = new List<ValidationDocumentMetadata>();
             _service = new StampService();
@@ -124,6 +125,7 @@ namespace CFDStamp.Implement
                     }
                     else
                     {
+                        vd.Result = new ValidationResult();
                         vd.Result.IsValid = true;
                     }
                 }

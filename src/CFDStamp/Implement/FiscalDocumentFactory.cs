@@ -52,7 +52,8 @@ namespace CFDStamp.Implement
         }
 
         private IFiscalDocument CreateInstance(MetadataType type, params object[] args) {
-            return Activator.CreateInstance(this.GetTypeToCreate(type), args) as IFiscalDocument;
+            Type typeToCreate = this.GetTypeToCreate(type);
+            return typeToCreate == null ? null : Activator.CreateInstance(typeToCreate, args) as IFiscalDocument;
         }//CreateInstance
 
         private Type GetTypeToCreate(MetadataType type) {

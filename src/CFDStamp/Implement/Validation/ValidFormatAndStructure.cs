@@ -170,7 +170,7 @@ namespace CFDStamp.Implement.Validation
 
             foreach (char carac in inString)
             {
-                if (carac >= 0xFD || (carac <= 0x1F && (carac != '\t' && carac != '\n' && carac != '\r')))
+                if (carac >= 0xFFFD || (carac <= 0x1F && (carac != '\t' && carac != '\n' && carac != '\r')))
                 {
                     indexInvalid = inString.IndexOf(carac);
                     return false;
