@@ -164,7 +164,7 @@ namespace DigitalStorage
         private static string IndexOf(string documentGuid)
         {
             string root = Path.GetFullPath(new ConfigurationClient().GetValue("DigitalStorage", "AppSettings", "StoragePath"));
-            string file = Directory.Exists(root) ? Directory.GetFiles(root, documentGuid + ".xml", SearchOption.AllDirectories).FirstOrDefault() : null;
+            string file = Directory.Exists(root) ? Directory.GetDirectories(root).Select(d => Path.Combine(d, documentGuid + ".xml")).FirstOrDefault(File.Exists) : null;
             if (file == null)
                 throw new ExceptionDSL("El documento " + documentGuid + " no existe en el almacén.", "12103");
             return Path.GetFileName(Path.GetDirectoryName(file));
@@ -214,15 +214,15 @@ namespace DigitalStorage
         /// </summary>
         public void SetReferenceWOSession(string indexName, string documentGuid, MetadataDocumentRef reference, int option)
         {
-            Metadata metadata = Read(indexName, new Guid(documentGuid));
-            if (metadata != null)
-            {
-                metadata.DocumentRef = (metadata.DocumentRef ?? new MetadataDocumentRef[0]).Concat(new[] { reference }).ToArray();
-                Write(indexName, metadata);
-                return;
-            }
             lock (_lock)
             {
+                Metadata metadata = Read(indexName, new Guid(documentGuid));
+                if (metadata != null)
+                {
+                    metadata.DocumentRef = (metadata.DocumentRef ?? new MetadataDocumentRef[0]).Concat(new[] { reference }).ToArray();
+                    Write(indexName, metadata);
+                    return;
+                }
                 string pending = Path.Combine(Directory.CreateDirectory(Path.Combine(IndexFolder(indexName), "references")).FullName, documentGuid + ".xml");
                 MetadataDocumentRef[] refs = File.Exists(pending) ? Serializer.DeserializeObject<MetadataDocumentRef[]>(File.ReadAllText(pending)) : new MetadataDocumentRef[0];
                 File.WriteAllText(pending, Serializer.SerializeObject(refs.Concat(new[] { reference }).ToArray()));
