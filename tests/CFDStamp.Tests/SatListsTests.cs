@@ -67,6 +67,30 @@ namespace CFDStamp.Tests
             Assert.Null(FoliosCFDList.GetFoliosCFDList_By_RFC_Serie("DDD010101DDD", "A"));
         }
 
+        private static void Zip(string zipPath, string entryName, byte[] content, string password)
+        {
+            using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(File.Create(zipPath)) { Password = password })
+            {
+                zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry(entryName));
+                zip.Write(content, 0, content.Length);
+            }
+        }
+
+        [Fact]
+        public void PacCertificateIsTakenFromTheLocalZip()
+        {
+            byte[] pac = File.ReadAllBytes("Data/pac.cer");
+            string folder = Directory.CreateDirectory(new SaciReferences.ConfigurationServices.ConfigurationClient().GetValue("DigitalStorage", "AppSettings", "pathCerSAT")).FullName;
+            Zip(Path.Combine(folder, "CertsSATPAC.zip"), "20001000000300022815.cer", pac, null);
+
+            Assert.Equal("20001000000300022815", SearchOutsideCertificate.SearchCertificate("20001000000300022815").CertificateInf.SerialNumber);
+
+            string encrypted = Path.Combine(folder, "cifrado.zip");
+            Zip(encrypted, "pac.cer", pac, "clave");
+            UtilsExtensions.ZipExtensions.ExtractFileFromZip(encrypted, folder, "", "pac.cer", "clave", true);
+            Assert.Equal(pac, File.ReadAllBytes(Path.Combine(folder, "pac.cer")));
+        }
+
         private static Process StartFtp(string folder)
         {
             string script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/sat_ftp.py"));
