@@ -262,7 +262,9 @@ namespace CFDStamp.Documents
             catch (Exception ex)
             {
                 Logger.Write(new LogEntry(DSLErrorHandler.GetDetailErrorMessageExeption(ex) + " || " + ex.StackTrace, "ExceptionHandling", 1, 1, System.Diagnostics.TraceEventType.Error, "Stamping", null));
-                throw new ExceptionDSL(ex.Message, "12498");
+                if (ex is ExceptionDSL)
+                    throw;
+                throw new ExceptionDSL(ex.Message, "12498", ex);
             }
         }
 

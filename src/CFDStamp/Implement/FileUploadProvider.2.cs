@@ -404,6 +404,7 @@ namespace CFDStamp.Implement {
                                     }.ToArray();
                                     item.Result.IsValid = false;
                                     item.Result.IsDuplicated = false;
+                                    SetPercentageProgress(_totalToProcess, 40, 70, _processedDocuments, "Procesando");
                                     continue;
                                 }
                             }
