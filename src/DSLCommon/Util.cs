@@ -55,11 +55,11 @@ namespace DSLCommon
         }
 
         /// <summary>
-        /// Quita los caracteres que no son válidos en XML 1.0.
+        /// Quita los caracteres que no son válidos en XML 1.0 (los pares sustitutos completos sí lo son).
         /// </summary>
         public static string removeInvalidCharacters(string xml)
         {
-            return xml == null ? null : Regex.Replace(xml, @"[^\x09\x0A\x0D\x20-\uD7FF\uE000-\uFFFD]", "").Replace("\uFEFF", "");
+            return xml == null ? null : Regex.Replace(xml, @"[\uD800-\uDBFF](?![\uDC00-\uDFFF])|(?<![\uD800-\uDBFF])[\uDC00-\uDFFF]|[^\x09\x0A\x0D\x20-\uD7FF\uD800-\uDFFF\uE000-\uFFFD]", "").Replace("\uFEFF", "");
         }
 
         /// <summary>
