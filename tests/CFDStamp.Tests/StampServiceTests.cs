@@ -93,7 +93,8 @@ namespace CFDStamp.Tests
         [Fact]
         public void EncodingCheckAcceptsUtf8TextAndRefusesInvalidBytes()
         {
-            string xml = Doc("cfdi33.xml").Insert(Doc("cfdi33.xml").IndexOf("?>") + 2, "<!-- “€” -->");
+            string xml = Doc("cfdi33.xml");
+            xml = xml.Insert(xml.IndexOf("?>") + 2, "<!-- “€” -->");
             byte[] broken = Encoding.UTF8.GetBytes(xml);
             broken[Array.IndexOf(broken, (byte)0xE2)] = 0xFF;
 
