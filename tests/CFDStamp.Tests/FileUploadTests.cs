@@ -179,11 +179,11 @@ namespace CFDStamp.Tests
             string index = "upload-" + Guid.NewGuid().ToString("N");
             FileUploadProvider first = new FileUploadProvider(new List<UploadDocument> { Upload("factura.xml", "cfdi32.xml") }, Session(index), Guid.NewGuid().ToString());
             first.ValidateDocuments();
-            first.ProcessDocuments2();
+            first.ProcessComprobanteDocuments();
             first.SaveDocuments();
             FileUploadProvider second = new FileUploadProvider(new List<UploadDocument> { Upload("copia.xml", "cfdi32.xml") }, Session(index), Guid.NewGuid().ToString());
             second.ValidateDocuments();
-            second.ProcessDocuments2();
+            second.ProcessComprobanteDocuments();
 
             Metadata stored = Stored(index).Single();
             Assert.Equal("Sellado", App(stored, MetadataAppType.InvoiceStatus));

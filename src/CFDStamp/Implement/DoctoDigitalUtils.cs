@@ -54,10 +54,10 @@ namespace CFDStamp.Implement
                 SaveXmlAcknowledgment(dslGuid, xmlAcknowledgmentGuid, xmlAcknowledgment, FinalStatus);
 
                 Guid pdfAcknowledgmentGuid = Guid.NewGuid();
-                SavePdfPSRDDProcecss(dslGuid, pdfAcknowledgmentGuid, pdfAcknowledgment, "Acuse PDF " + dateStarted);
+                SavePdfPSRDDProcess(dslGuid, pdfAcknowledgmentGuid, pdfAcknowledgment, "Acuse PDF " + dateStarted);
 
                 Guid pdfDpivaGuid = Guid.NewGuid();
-                SavePdfPSRDDProcecss(dslGuid, pdfDpivaGuid, pdfDPIVA, "Declaracion PDF " + dateStarted);
+                SavePdfPSRDDProcess(dslGuid, pdfDpivaGuid, pdfDPIVA, "Declaracion PDF " + dateStarted);
 
                 doctoDigital.InsertSeal(seal);
                 doctoDigital.SetMetadataEstatus(FinalStatus);
@@ -117,7 +117,7 @@ namespace CFDStamp.Implement
                 string pSDSeal = xmlAcknowledge.DigitalSATSignature;
                 string pSRDDResult = xmlAcknowledge.AckwnoledgeXML;
 
-                string retPdfAcuse = PSRDDInterface.GetPdfAckwnoledge(operationNum, rfc, retSignature.certificate, retSignature.signature);
+                string retPdfAcuse = PSRDDInterface.GetPdfAcknowledge(operationNum, rfc, retSignature.certificate, retSignature.signature);
 
                 string retDpiva = PSRDDInterface.getPDFDPIVA(operationNum, rfc, retSignature.certificate, retSignature.signature);
 
@@ -224,7 +224,7 @@ namespace CFDStamp.Implement
             return (doctoDigital.GetContents());
         }
 
-        public static void SavePdfPSRDDProcecss(Guid dslGuid, Guid documentGuid, string contents, string fileName)
+        public static void SavePdfPSRDDProcess(Guid dslGuid, Guid documentGuid, string contents, string fileName)
         {
             Document document = new Document();
             MetadataAppParam myMetaDataFileName = new MetadataAppParam();

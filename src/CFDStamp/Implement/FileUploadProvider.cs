@@ -90,9 +90,7 @@ namespace CFDStamp.Implement
                 {
 
                     //////CONFIGURACION DE EXPECIONES
-                    Dictionary<string, entry> harchivoscast = (new ConfigurationClient()).GetValues("Fiscal", "AppSettingsDescriptionManager");
-                    Dictionary<string, entry> dicccast = new Dictionary<string, entry>();
-                    harchivoscast.ToList().ForEach(w => dicccast.Add(w.Key, w.Value));
+                    Dictionary<string, entry> validationDescriptions = (new ConfigurationClient()).GetValues("Fiscal", "AppSettingsDescriptionManager");
 
                     string xmlString = Convert.ToBase64String(vd.Document);
                     if (!notValidate)
@@ -113,10 +111,10 @@ namespace CFDStamp.Implement
 
                         foreach (ValidationItemResult vdir in vd.Result.ValidationItemResult.Where(w => w.validationResult == TypeValidationResult.Error))
                         {
-                            if (dicccast.ContainsKey(vdir.codeValidation))
+                            if (validationDescriptions.ContainsKey(vdir.codeValidation))
                             {
                                 bool bvalidationResult;
-                                Boolean.TryParse(dicccast[vdir.codeValidation].valueField, out bvalidationResult);
+                                Boolean.TryParse(validationDescriptions[vdir.codeValidation].valueField, out bvalidationResult);
                                 vdir.validationResult = (bvalidationResult ? TypeValidationResult.Success : TypeValidationResult.Error);
                             }
                         }
@@ -246,20 +244,18 @@ namespace CFDStamp.Implement
             }
         }
 
-        public void ProcessDocuments2()
+        public void ProcessComprobanteDocuments()
         {
             var metadataDocument = _listDocuments.Where(w => w.Result.IsValid == true && w.DocumentType != MetadataType.Other);
-            var otherTipeDocuments = _listDocuments.Where(w => w.Result.IsValid == true && w.DocumentType == MetadataType.Other);
-            _totalToProcess = metadataDocument.Count() + otherTipeDocuments.Count();
+            var otherTypeDocuments = _listDocuments.Where(w => w.Result.IsValid == true && w.DocumentType == MetadataType.Other);
+            _totalToProcess = metadataDocument.Count() + otherTypeDocuments.Count();
 
             Directory.CreateDirectory(_tempFolder);
             int index = 0;
-            int gc = 0;
 
             foreach (ValidationDocument d in metadataDocument)
             {
                 index++;
-                gc++;
                 try
                 {
                     string docString = ValidationShema.getXMLStringByBytes(d.Document);
@@ -347,8 +343,8 @@ namespace CFDStamp.Implement
 
 
             var metadataDocument = _listDocumentsMetadata.Where(w => w.Document.Result.IsValid == true && w.Document.DocumentType != MetadataType.Other);
-            var otherTipeDocuments = _listDocumentsMetadata.Where(w => w.Document.Result.IsValid == true && w.Document.DocumentType == MetadataType.Other);
-            _totalToProcess = metadataDocument.Count() + otherTipeDocuments.Count();
+            var otherTypeDocuments = _listDocumentsMetadata.Where(w => w.Document.Result.IsValid == true && w.Document.DocumentType == MetadataType.Other);
+            _totalToProcess = metadataDocument.Count() + otherTypeDocuments.Count();
 
             string guidDocument = string.Empty;
             QueryViewerRows rowSearchGuid = null;
@@ -356,13 +352,11 @@ namespace CFDStamp.Implement
             Directory.CreateDirectory(_tempFolder);
 
             int index = 0;
-            int gc = 0;
 
 
             foreach (ValidationDocumentMetadata d in metadataDocument)
             {
                 index++;
-                gc++;
                 try
                 {
                     string docString;
@@ -374,7 +368,7 @@ namespace CFDStamp.Implement
                     if (d.Document.Document != null)
                     {
                         docString = ValidationShema.getXMLStringByBytes(d.Document.Document);
-                        document = DeserailizeByDocumentType(d.Document, docString);
+                        document = DeserializeByDocumentType(d.Document, docString);
                         if (document != null)
                         {
                             string hash = DSLCommon.Util.GetHashCodeFromString("<?xml version=\"1.0\" encoding=\"utf-8\"?>" + document.OuterXml);
@@ -499,7 +493,7 @@ namespace CFDStamp.Implement
             }
         }
 
-        private XmlElement DeserailizeByDocumentType(ValidationDocument document, string xmlString)
+        private XmlElement DeserializeByDocumentType(ValidationDocument document, string xmlString)
         {
             XmlElement documentReturn = null;
 

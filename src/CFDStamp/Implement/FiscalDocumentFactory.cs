@@ -39,9 +39,9 @@ namespace CFDStamp.Implement
 
         public IFiscalDocument CreateDocument(String guidDSL, Guid guidCertificate, Guid guidDocument, SaciEntities.Sessions.Etc.ControlTagSaci controlTag) {
             IFiscalDocument document = null;
-            DigitalStorage.Interface.IDocument document1 = (DigitalStorage.MetadataDocument)new DigitalStorage.Documents.DocumentMetaData(guidDocument, guidDSL);
+            DocumentMetaData metadataDocument = new DocumentMetaData(guidDocument, guidDSL);
             
-            Metadata metadata = ((DigitalStorage.MetadataDocument)document1).GetMetadata();
+            Metadata metadata = metadataDocument.GetMetadata();
             _type = metadata.Type;
             document = this.CreateInstance(metadata.Type, guidDSL, guidCertificate, guidDocument, controlTag);
 

@@ -63,14 +63,14 @@ namespace CFDStamp.Implement
             {
                 DigitalStorageClient client = new DigitalStorageClient();
 
-                string searchExrpression = RFC + "*" + Serie;
-                string[] docsSearch = client.SearchTextDocument(FoliosCFDList.FOLIOS_CFD_LIST_INDEX_NAME, searchExrpression, SearcherParamType.Payload);
+                string searchExpression = RFC + "*" + Serie;
+                string[] docsSearch = client.SearchTextDocument(FoliosCFDList.FOLIOS_CFD_LIST_INDEX_NAME, searchExpression, SearcherParamType.Payload);
                 if (docsSearch.Count() > 0) arrayValues = new List<RecordFolioCFD>();
                 foreach (var itDoc in docsSearch)
                 {
                     RecordFolioCFD recordFolioCFD = new RecordFolioCFD();
 
-                    Dictionary<string, string> dictionaryValues = getValuesStringExpession(itDoc);
+                    Dictionary<string, string> dictionaryValues = getValuesStringExpression(itDoc);
                     recordFolioCFD.RFC = tryGetStrValueDictionary(dictionaryValues, "RFC");
                     recordFolioCFD.Serie = tryGetStrValueDictionary(dictionaryValues, "Serie");
                     recordFolioCFD.AnoAprobacion = tryGetIntValueDictionary(dictionaryValues, "AnoAprobacion");
@@ -89,7 +89,7 @@ namespace CFDStamp.Implement
             return arrayValues.ToArray();
         }
 
-        private static Dictionary<string, string> getValuesStringExpession(string text)
+        private static Dictionary<string, string> getValuesStringExpression(string text)
         {
             string template = @"RFC|NoAprobacion|AnoAprobacion|Serie|FolioInicial|FolioFinal";
             string sepTemplate = @"\\|\||\(";

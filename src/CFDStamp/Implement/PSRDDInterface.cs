@@ -269,7 +269,7 @@ namespace CFDStamp.Implement
             return brokerService.GetAcknowledge(acknowledgmentParams);
         }
 
-        public static string GetPdfAckwnoledge(
+        public static string GetPdfAcknowledge(
             string operationNumber, string rfc, string documentCertificate, string documentSignature)
         {
 

@@ -38,7 +38,7 @@ namespace CFDStamp.Implement
 		#region MetodosPublicos
 
 		/// <summary>
-		/// Constructor de la clase PorcessDocumentsWorker
+		/// Constructor de la clase ProcessDocumentsWorker
 		/// </summary>
 		/// <param name="applicationId">Identificador de la aplicación</param>
 		public ProcessDocumentsWorker(string applicationId)
@@ -354,7 +354,7 @@ namespace CFDStamp.Implement
 					case AcknowledgeTypeDocument.AcknowledgePDF:
 						if(activeRow.Estado.Valor == "10")
 						{
-						    AckwnoledgePDF = PSRDDInterface.GetPdfAckwnoledge(activeRow.NoOperacion.Valor, activeRow.RFC.Valor,  si.certificate, si.signature);
+						    AckwnoledgePDF = PSRDDInterface.GetPdfAcknowledge(activeRow.NoOperacion.Valor, activeRow.RFC.Valor,  si.certificate, si.signature);
 						    WorkerLog.WorkerLogger("IdDocument: " + activeRow.IdDocAPP.Valor + " GetDocuments: Obtiene el PDF del Acuse. ", activeRow.IdEmpresa.Valor, "------------------processReceivedDocuments------------------");
 						    activeRow.Estado.Valor = "11";//Obtiene el PDF del ACUSE
 						    actualWorker.dbManager.ActualizaRegistro(activeRow, primaryKeyFilter);

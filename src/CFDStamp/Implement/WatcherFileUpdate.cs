@@ -6,19 +6,19 @@ using System.Threading;
 namespace CFDStamp.Implement {
     class WatcherFileUpdate {
         FileSystemWatcher watcher;
-        string fullPathCSDUpload;
+        string fullPathUpload;
         Action target;
 
-        public WatcherFileUpdate(string aFullPathCSDUpload, Action _target ) {
+        public WatcherFileUpdate(string aFullPathUpload, Action _target ) {
             target = _target;
-            fullPathCSDUpload = aFullPathCSDUpload;
+            fullPathUpload = aFullPathUpload;
             try {
-                watcher = new FileSystemWatcher(Path.GetDirectoryName(fullPathCSDUpload), Path.GetFileName(fullPathCSDUpload));
+                watcher = new FileSystemWatcher(Path.GetDirectoryName(fullPathUpload), Path.GetFileName(fullPathUpload));
                 watcher.NotifyFilter = NotifyFilters.Size;
                 watcher.Changed += OnChanged;
                 watcher.Created += OnChanged; 
             }catch (Exception e ){
-                Console.WriteLine("Error al crear el listener para {0} , Excepcion {1}", fullPathCSDUpload, e.Message);
+                Console.WriteLine("Error al crear el listener para {0} , Excepcion {1}", fullPathUpload, e.Message);
             }
         }
         public void start() {

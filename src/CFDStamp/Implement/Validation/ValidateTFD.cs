@@ -194,7 +194,7 @@ internal class ValidateTFD
 				resultadoTemp.Add(new ValidationItemResult() { codeValidation = "4.3", descriptionValidation = string.Format(ValidationRecepConfig.getDescriptionKey("4.3")), validationResult = TypeValidationResult.OK });
 
 				//4.4.- CSD del proveedor de certificado sea válido al consultarlo con el SAT.
-				DSLCommon.CertificadoPublico cer = getCertificatePACDocumet(resultadoTemp, comprobanteSelloSAT);
+				DSLCommon.CertificadoPublico cer = getCertificatePACDocument(resultadoTemp, comprobanteSelloSAT);
 
 				//4.7.- Integridad del sello del SAT (noCertificadoSAT), Folio, Fecha, selloCFD, NoCertificadoSAT
 				if (cer != null)
@@ -287,7 +287,7 @@ internal class ValidateTFD
 		return cer;
 	}
 
-	private static DSLCommon.CertificadoPublico getCertificatePACDocumet(List<ValidationItemResult> resultadoTemp, string noCertificadoSAT)
+	private static DSLCommon.CertificadoPublico getCertificatePACDocument(List<ValidationItemResult> resultadoTemp, string noCertificadoSAT)
 	{
 		string certNoSAT = noCertificadoSAT;
 		DSLCommon.CertificadoPublico cer = null;

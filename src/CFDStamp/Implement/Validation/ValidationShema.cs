@@ -24,7 +24,7 @@ namespace CFDStamp.Implement.Validation
 
             docFixed.XmlResolver = null;
             docFixed.LoadXml(this.getXMLstring());
-            this.validateNemespacesAndFix();
+            this.validateNamespacesAndFix();
 
             ValidateSchemaXSD();
         }
@@ -168,7 +168,7 @@ namespace CFDStamp.Implement.Validation
         /*
          * Retorna True si no encontro el namespace del nodo Comprobante y lo agrego, en caso contrario retorna False
          */
-        public bool validateNemespacesAndFix()
+        public bool validateNamespacesAndFix()
         {
             bool isNamespaceNotFound = false;
             switch (version)

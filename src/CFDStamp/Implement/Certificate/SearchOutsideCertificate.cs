@@ -181,7 +181,7 @@ namespace CFDStamp.Implement.Certificate
 		/// <summary>
 		/// Enum para retornar los tipos de errores que paso al momento de descargar el archivo del FTP.
 		/// </summary>
-		enum ErroFTP
+		enum ErrorFTP
 		{
 			FileNotFound,
 			NotNetworkAvailable,
@@ -193,34 +193,34 @@ namespace CFDStamp.Implement.Certificate
 		/// <summary>
 		/// Metodo que valida si existe el archivo en el ftp del sat
 		/// </summary>
-		private static ErroFTP fileExistInFtp(string pathFtp, string pathFtpFile)
+		private static ErrorFTP fileExistInFtp(string pathFtp, string pathFtpFile)
 		{
 			try
 			{
 				//Valida que este creada conexion a una red
 				if (!NetworkInterface.GetIsNetworkAvailable())
-					return ErroFTP.NotNetworkAvailable;
+					return ErrorFTP.NotNetworkAvailable;
 
-				if (!isFtpAvaible(pathFtpFile, WebRequestMethods.Ftp.GetFileSize))
+				if (!isFtpAvailable(pathFtpFile, WebRequestMethods.Ftp.GetFileSize))
 				{
-					if (!isFtpAvaible(pathFtp, WebRequestMethods.Ftp.ListDirectoryDetails))
-						return ErroFTP.NotFTPAvailable;
+					if (!isFtpAvailable(pathFtp, WebRequestMethods.Ftp.ListDirectoryDetails))
+						return ErrorFTP.NotFTPAvailable;
 					else
-						return ErroFTP.FileNotFound;
+						return ErrorFTP.FileNotFound;
 				}
 			}
 			catch
 			{
-				return ErroFTP.Unknown;
+				return ErrorFTP.Unknown;
 			}
-			return ErroFTP.NotError;
+			return ErrorFTP.NotError;
 		}
 		/// <summary>
 		/// Metodo que Valida que este arriba el FTP y ademas que exista el archivo que se esta descargando.
 		/// </summary>
 		/// <param name="PathFtpFile"></param>
 		/// <returns></returns>
-		private static bool isFtpAvaible(string PathFtpFile, string typeValidation)
+		private static bool isFtpAvailable(string PathFtpFile, string typeValidation)
 		{
 			FtpWebResponse response = null;
 			try

@@ -25,8 +25,6 @@ namespace CFDStamp.Implement {
             Dictionary<String, Guid> SHA256 = new Dictionary<String, Guid>();
             Dictionary<String, Guid> TFD = new Dictionary<String, Guid>();
 
-            int isIss = isIssued;
-
             Directory.CreateDirectory(_tempFolder);
             var listValidateCFD = _listDocuments.Where(w => w.Result.IsValid && w.DocumentType != DSLCommon.MetadataType.XML_Other);
             var listValidateContabilidad = _listDocuments.Where(w => w.Result.IsValid && w.DocumentType == DSLCommon.MetadataType.XML_Other);
@@ -86,7 +84,7 @@ namespace CFDStamp.Implement {
                                 else
                                     ds.SetReferenceWOSession(_obSession.ControlTagSaci.GuidDSL, objValidationDoc.GuidDocument.ToString(), docRef, 1);
 
-                                if (isIss == 1) {
+                                if (isIssued == 1) {
                                     objDocument.SetMetadataApp(new DSLCommon.MetadataAppParam() { AppType = DSLCommon.MetadataAppType.DocumentStatus, ValueProperty = metadataStatusEmitido.ToString() });
                                 }
                                 else {
@@ -187,7 +185,7 @@ namespace CFDStamp.Implement {
                                 else
                                     ds.SetReferenceWOSession(_obSession.ControlTagSaci.GuidDSL, objValidationDocCFD.GuidDocument.ToString(), docRefReceipts_HTML, 1);
 
-                                if (isIss == 1) {
+                                if (isIssued == 1) {
                                     objDocumentReceipts.SetMetadataApp(new DSLCommon.MetadataAppParam() { AppType = DSLCommon.MetadataAppType.DocumentStatus, ValueProperty = metadataStatusEmitido.ToString() });
                                 }
                                 else {
@@ -301,7 +299,7 @@ namespace CFDStamp.Implement {
                                 else
                                     ds.SetReferenceWOSession(_obSession.ControlTagSaci.GuidDSL, objValidationDocRetentions.GuidDocument.ToString(), docRefRetentions_HTML, 1);
 
-                                if (isIss == 1) {
+                                if (isIssued == 1) {
                                     objDocumentRetentions.SetMetadataApp(new DSLCommon.MetadataAppParam() { AppType = DSLCommon.MetadataAppType.DocumentStatus, ValueProperty = metadataStatusEmitido.ToString() });
                                 }
                                 else {

@@ -21,26 +21,26 @@ namespace CFDStamp.Implement
         {
             var storages = new DigitalStorage.DigitalStorage();
             var folderName = StorageTypeList.getActualStorageName(_obSession.ControlTagSaci.GuidDSL, STR_COMPANY, false);
-            dynamic proccessedDoc = doc;
+            dynamic processedDoc = doc;
             if (isEmitted != 1)
             {
                 if (isDuplicated)
                 {
                     if (folderName.Equals("Lucene"))
                     {
-                        proccessedDoc = new DocumentMetaData(doc.GuidDocument, _obSession.ControlTagSaci.GuidDSL);
-                        proccessedDoc.GetMetadata();
-                        SetValuesProcessInformation(proccessedDoc, validationDoc);
+                        processedDoc = new DocumentMetaData(doc.GuidDocument, _obSession.ControlTagSaci.GuidDSL);
+                        processedDoc.GetMetadata();
+                        SetValuesProcessInformation(processedDoc, validationDoc);
                         if (validationDoc.MetaDataModifiedStrings != null && validationDoc.MetaDataModifiedStrings != "")
-                            proccessedDoc.SetMetadata();
+                            processedDoc.SetMetadata();
                         return;
                     }
                     else
                     {
-                        proccessedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.ResponsibleUserApp, ValueProperty = _metaDataChargingProcess.Responsable });
-                        proccessedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.Process, ValueProperty = _metaDataChargingProcess.Proceso });
-                        proccessedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.ReferenceApp, ValueProperty = _metaDataChargingProcess.Referencia });
-                        proccessedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.NotesApp, ValueProperty = _metaDataChargingProcess.Observaciones });
+                        processedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.ResponsibleUserApp, ValueProperty = _metaDataChargingProcess.Responsable });
+                        processedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.Process, ValueProperty = _metaDataChargingProcess.Proceso });
+                        processedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.ReferenceApp, ValueProperty = _metaDataChargingProcess.Referencia });
+                        processedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.NotesApp, ValueProperty = _metaDataChargingProcess.Observaciones });
                         SetValuesProcessInformationGenericStorage(validationDoc);
                     }
                 }
@@ -48,15 +48,15 @@ namespace CFDStamp.Implement
                 {
                     if (folderName.Equals("Lucene"))
                     {
-                        SetValuesProcessInformation(proccessedDoc, validationDoc);
+                        SetValuesProcessInformation(processedDoc, validationDoc);
                         return;
                     }
                     else
                     {
-                        proccessedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.ResponsibleUserApp, ValueProperty = _metaDataChargingProcess.Responsable });
-                        proccessedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.Process, ValueProperty = _metaDataChargingProcess.Proceso });
-                        proccessedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.ReferenceApp, ValueProperty = _metaDataChargingProcess.Referencia });
-                        proccessedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.NotesApp, ValueProperty = _metaDataChargingProcess.Observaciones });
+                        processedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.ResponsibleUserApp, ValueProperty = _metaDataChargingProcess.Responsable });
+                        processedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.Process, ValueProperty = _metaDataChargingProcess.Proceso });
+                        processedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.ReferenceApp, ValueProperty = _metaDataChargingProcess.Referencia });
+                        processedDoc.SetMetadataApp(new MetadataAppParam { AppType = MetadataAppType.NotesApp, ValueProperty = _metaDataChargingProcess.Observaciones });
                         SetValuesProcessInformationGenericStorage(validationDoc);
                     }
                 }
