@@ -68,17 +68,17 @@ namespace DSLCommon
             return Serializer.SerializeObject(document);
         }
 
-        public static string SerializeBriefAccounting_1_3(CFDI.BalanzaDALRIREN_1_3 document, string timeZone)
+        public static string SerializeBriefAccounting_1_3(CFDI.BalanzaSACI_1_3 document, string timeZone)
         {
             return Serializer.SerializeObject(document);
         }
 
-        public static string SerializeAuxiliarCtas_1_3(CFDI.AuxiliarCtasDALRIREN_1_3 document, string timeZone)
+        public static string SerializeAuxiliarCtas_1_3(CFDI.AuxiliarCtasSACI_1_3 document, string timeZone)
         {
             return Serializer.SerializeObject(document);
         }
 
-        public static string SerializeAuxiliarFolios_1_3(CFDI.RepAuxFolDALRIREN_1_3 document, string timeZone)
+        public static string SerializeAuxiliarFolios_1_3(CFDI.RepAuxFolSACI_1_3 document, string timeZone)
         {
             return Serializer.SerializeObject(document);
         }

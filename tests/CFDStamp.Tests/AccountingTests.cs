@@ -34,9 +34,9 @@ namespace CFDStamp.Tests
         [InlineData("DocumentAuxiliarFolios", "RepAuxFol", "RepAuxFol", "1_1/AuxiliarFolios", "1.1", "Lucene")]
         [InlineData("DocumentAccounting_1_3", "PolizasSACI_1_3", "Polizas", "1_3/PolizasPeriodo", "1.3", "SQL")]
         [InlineData("DocumentAccountingCatalog_1_3", "CatalogoSACI_1_3", "Catalogo", "1_3/CatalogoCuentas", "1.3", "SQL")]
-        [InlineData("DocumentBriefAccounting_1_3", "BalanzaDALRIREN_1_3", "Balanza", "1_3/BalanzaComprobacion", "1.3", "SQL")]
-        [InlineData("DocumentAuxiliarCtas_1_3", "AuxiliarCtasDALRIREN_1_3", "AuxiliarCtas", "1_3/AuxiliarCtas", "1.3", "SQL")]
-        [InlineData("DocumentAuxiliarFolios_1_3", "RepAuxFolDALRIREN_1_3", "RepAuxFol", "1_3/AuxiliarFolios", "1.3", "SQL")]
+        [InlineData("DocumentBriefAccounting_1_3", "BalanzaSACI_1_3", "Balanza", "1_3/BalanzaComprobacion", "1.3", "SQL")]
+        [InlineData("DocumentAuxiliarCtas_1_3", "AuxiliarCtasSACI_1_3", "AuxiliarCtas", "1_3/AuxiliarCtas", "1.3", "SQL")]
+        [InlineData("DocumentAuxiliarFolios_1_3", "RepAuxFolSACI_1_3", "RepAuxFol", "1_3/AuxiliarFolios", "1.3", "SQL")]
         public void AccountingDocumentIsSealedWithItsCadenaOriginal(string baseType, string xmlClass, string root, string ns, string version, string storageType)
         {
             string index = "accounting-" + Guid.NewGuid().ToString("N");
@@ -70,7 +70,7 @@ namespace CFDStamp.Tests
             using (new TestSettings("Default", "SQL"))
             {
                 Guid cert = FiscalDocumentsTests.StoreCertificate(index);
-                Guid broken = Store(index, "DocumentBriefAccounting_1_3", "BalanzaDALRIREN_1_3", "Balanza", "1_3/BalanzaComprobacion", "1.3", out _, "14");
+                Guid broken = Store(index, "DocumentBriefAccounting_1_3", "BalanzaSACI_1_3", "Balanza", "1_3/BalanzaComprobacion", "1.3", out _, "14");
 
                 dynamic brokenDocument = new FiscalDocumentFactory().CreateDocument(index, cert, broken, FiscalDocumentsTests.Tag(index));
                 Assert.Equal("12023", Assert.Throws<ExceptionDSL>((Action)(() => brokenDocument.PreIssue())).Code);

@@ -34,14 +34,14 @@ namespace CFDStamp.Documents
             _guidCertificate = guidCertificate;
         }
 
-        public AuxiliarCtas_1_3(string indexName, Guid guidDocument, AuxiliarCtasDALRIREN_1_3 document, ControlTagSaci controlTag)
+        public AuxiliarCtas_1_3(string indexName, Guid guidDocument, AuxiliarCtasSACI_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document,controlTag.timeZone)
         {
             _pathXSLT = Convert.ToString(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"));
             _controlTag = controlTag;
         }
 
-        public AuxiliarCtas_1_3(string indexName, Guid guidCertificate, Guid guidDocument, AuxiliarCtasDALRIREN_1_3 document, ControlTagSaci controlTag)
+        public AuxiliarCtas_1_3(string indexName, Guid guidCertificate, Guid guidDocument, AuxiliarCtasSACI_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document, controlTag.timeZone)
         {
             _pathXSLT = Convert.ToString(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"));

@@ -34,14 +34,14 @@ namespace CFDStamp.Documents
             _guidCertificate = guidCertificate;
         }
 
-        public AuxiliarFolios_1_3(string indexName, Guid guidDocument, RepAuxFolDALRIREN_1_3 document, ControlTagSaci controlTag)
+        public AuxiliarFolios_1_3(string indexName, Guid guidDocument, RepAuxFolSACI_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document,controlTag.timeZone)
         {
             _pathXSLT = Convert.ToString(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"));
             _controlTag = controlTag;
         }
 
-        public AuxiliarFolios_1_3(string indexName, Guid guidCertificate, Guid guidDocument, RepAuxFolDALRIREN_1_3 document, ControlTagSaci controlTag)
+        public AuxiliarFolios_1_3(string indexName, Guid guidCertificate, Guid guidDocument, RepAuxFolSACI_1_3 document, ControlTagSaci controlTag)
             : base(indexName, guidDocument, document,controlTag.timeZone)
         {
             _pathXSLT = Convert.ToString(_config.GetValue("Fiscal", "AppSettings", "PathXSLT"));

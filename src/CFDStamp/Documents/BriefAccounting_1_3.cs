@@ -30,14 +30,14 @@ namespace CFDStamp.Documents
             _guidCertificate = guidCertificate;
         }
 
-        public BriefAccounting_1_3(string indexName, Guid guidDocument, BalanzaDALRIREN_1_3 document, ControlTagSaci controlTag) :
+        public BriefAccounting_1_3(string indexName, Guid guidDocument, BalanzaSACI_1_3 document, ControlTagSaci controlTag) :
           base(indexName, guidDocument, document, controlTag.timeZone)
         {
             _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");
             _controlTag = controlTag;
         }
 
-        public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, BalanzaDALRIREN_1_3 document, ControlTagSaci controlTag) :
+        public BriefAccounting_1_3(string indexName, Guid guidCertificate, Guid guidDocument, BalanzaSACI_1_3 document, ControlTagSaci controlTag) :
             base(indexName, guidDocument, document, controlTag.timeZone)
         {
             _pathXSLT = (string)_config.GetValue("Fiscal", "AppSettings", "PathXSLT");

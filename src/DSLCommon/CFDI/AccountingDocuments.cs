@@ -28,7 +28,7 @@ namespace DSLCommon.CFDI
     [XmlRoot("RepAuxFol", Namespace = "www.sat.gob.mx/esquemas/ContabilidadE/1_1/AuxiliarFolios")] public class RepAuxFol : AccountingDocument { }
     [XmlRoot("Polizas", Namespace = "www.sat.gob.mx/esquemas/ContabilidadE/1_3/PolizasPeriodo")] public class PolizasSACI_1_3 : AccountingDocument { }
     [XmlRoot("Catalogo", Namespace = "www.sat.gob.mx/esquemas/ContabilidadE/1_3/CatalogoCuentas")] public class CatalogoSACI_1_3 : AccountingDocument { }
-    [XmlRoot("Balanza", Namespace = "www.sat.gob.mx/esquemas/ContabilidadE/1_3/BalanzaComprobacion")] public class BalanzaDALRIREN_1_3 : AccountingDocument { }
-    [XmlRoot("AuxiliarCtas", Namespace = "www.sat.gob.mx/esquemas/ContabilidadE/1_3/AuxiliarCtas")] public class AuxiliarCtasDALRIREN_1_3 : AccountingDocument { }
-    [XmlRoot("RepAuxFol", Namespace = "www.sat.gob.mx/esquemas/ContabilidadE/1_3/AuxiliarFolios")] public class RepAuxFolDALRIREN_1_3 : AccountingDocument { }
+    [XmlRoot("Balanza", Namespace = "www.sat.gob.mx/esquemas/ContabilidadE/1_3/BalanzaComprobacion")] public class BalanzaSACI_1_3 : AccountingDocument { }
+    [XmlRoot("AuxiliarCtas", Namespace = "www.sat.gob.mx/esquemas/ContabilidadE/1_3/AuxiliarCtas")] public class AuxiliarCtasSACI_1_3 : AccountingDocument { }
+    [XmlRoot("RepAuxFol", Namespace = "www.sat.gob.mx/esquemas/ContabilidadE/1_3/AuxiliarFolios")] public class RepAuxFolSACI_1_3 : AccountingDocument { }
 }

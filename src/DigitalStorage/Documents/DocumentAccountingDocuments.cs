@@ -74,31 +74,31 @@ namespace DigitalStorage.Documents
         protected override string[] SchemaFiles() { return new[] { "CatalogoCuentas_1_3.xsd" }; }
     }
 
-    public class DocumentBriefAccounting_1_3 : DocumentFiscal<DSLCommon.CFDI.BalanzaDALRIREN_1_3>
+    public class DocumentBriefAccounting_1_3 : DocumentFiscal<DSLCommon.CFDI.BalanzaSACI_1_3>
     {
         public DocumentBriefAccounting_1_3(string indexName, Guid guidDocument, string timeZone) : base(indexName, guidDocument, MetadataType.BriefAccounting_3_3, timeZone) { }
 
-        public DocumentBriefAccounting_1_3(string indexName, Guid guidDocument, DSLCommon.CFDI.BalanzaDALRIREN_1_3 document, string timeZone)
+        public DocumentBriefAccounting_1_3(string indexName, Guid guidDocument, DSLCommon.CFDI.BalanzaSACI_1_3 document, string timeZone)
             : base(indexName, guidDocument, MetadataType.BriefAccounting_3_3, document, timeZone) { }
 
         protected override string[] SchemaFiles() { return new[] { "BalanzaComprobacion_1_3.xsd" }; }
     }
 
-    public class DocumentAuxiliarCtas_1_3 : DocumentFiscal<DSLCommon.CFDI.AuxiliarCtasDALRIREN_1_3>
+    public class DocumentAuxiliarCtas_1_3 : DocumentFiscal<DSLCommon.CFDI.AuxiliarCtasSACI_1_3>
     {
         public DocumentAuxiliarCtas_1_3(string indexName, Guid guidDocument, string timeZone) : base(indexName, guidDocument, MetadataType.AuxCatalog33, timeZone) { }
 
-        public DocumentAuxiliarCtas_1_3(string indexName, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtasDALRIREN_1_3 document, string timeZone)
+        public DocumentAuxiliarCtas_1_3(string indexName, Guid guidDocument, DSLCommon.CFDI.AuxiliarCtasSACI_1_3 document, string timeZone)
             : base(indexName, guidDocument, MetadataType.AuxCatalog33, document, timeZone) { }
 
         protected override string[] SchemaFiles() { return new[] { "AuxiliarCtas_1_3.xsd" }; }
     }
 
-    public class DocumentAuxiliarFolios_1_3 : DocumentFiscal<DSLCommon.CFDI.RepAuxFolDALRIREN_1_3>
+    public class DocumentAuxiliarFolios_1_3 : DocumentFiscal<DSLCommon.CFDI.RepAuxFolSACI_1_3>
     {
         public DocumentAuxiliarFolios_1_3(string indexName, Guid guidDocument, string timeZone) : base(indexName, guidDocument, MetadataType.AuxFolios33, timeZone) { }
 
-        public DocumentAuxiliarFolios_1_3(string indexName, Guid guidDocument, DSLCommon.CFDI.RepAuxFolDALRIREN_1_3 document, string timeZone)
+        public DocumentAuxiliarFolios_1_3(string indexName, Guid guidDocument, DSLCommon.CFDI.RepAuxFolSACI_1_3 document, string timeZone)
             : base(indexName, guidDocument, MetadataType.AuxFolios33, document, timeZone) { }
 
         protected override string[] SchemaFiles() { return new[] { "AuxiliarFolios_1_3.xsd" }; }
