@@ -59,7 +59,7 @@ namespace DSLCommon
         /// <summary>
         /// Envía el cuerpo en JSON con la petición configurada y guarda la respuesta.
         /// </summary>
-        public void ConsumeServiceJason(object body)
+        public void ConsumeServiceJson(object body)
         {
             _response = Send(request, JsonConvert.SerializeObject(body));
         }

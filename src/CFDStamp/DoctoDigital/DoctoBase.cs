@@ -28,10 +28,10 @@ namespace CFDStamp.DoctoDigital
       private dynamic _comprobante;
       private string _indexName;
       private DocumentConfigItems configManager;
-      private readonly string separadorInterValues = "▓"; //ALT219
+      private readonly string separadorInterValues = "▓"; //ALT178
       private readonly string separador = "⌂";   //ALT127
-      private readonly string separadorLicencia = "▄";   //ALT219
-      private readonly string captchaIdentifier = "█";   //ALT127
+      private readonly string separadorLicencia = "▄";   //ALT220
+      private readonly string captchaIdentifier = "█";   //ALT219
 
       private const string STR_COMPANY = "company";
       private const string STR_SESSION = "session";
@@ -89,7 +89,7 @@ namespace CFDStamp.DoctoDigital
           }
       }
 
-      private string getXLSTTimbre(string version = "")
+      private string getXSLTTimbre(string version = "")
       {
          return AppDomain.CurrentDomain.BaseDirectory + configManager.GetConfigItemValue("xsltpathtimbre", version);
       }
@@ -283,7 +283,7 @@ namespace CFDStamp.DoctoDigital
 
             try
             {
-               restClient.ConsumeServiceJason(pacParams);
+               restClient.ConsumeServiceJson(pacParams);
 
                PACResponce10 PACResponse =
                   restClient.DeserializeJson<PACResponce10>();
@@ -514,7 +514,7 @@ namespace CFDStamp.DoctoDigital
               if (!string.IsNullOrEmpty(versionOS)) break;
           }
 
-          return ComprobanteXML.generaCadenaOriginal(getXLSTTimbre(versionTFD), xmlManager.getNodeDocument(configManager.GetConfigItemValue("path", "nodetimbre" + versionOS)));
+          return ComprobanteXML.generaCadenaOriginal(getXSLTTimbre(versionTFD), xmlManager.getNodeDocument(configManager.GetConfigItemValue("path", "nodetimbre" + versionOS)));
       }
 
       public string GetSello()
